@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Payments.MolliePayment.Helpers;
+
+/// <summary>
+/// Per-order async lock to serialize concurrent processing for the same order.
+/// One semaphore per order GUID within the plugin lifetime.
+/// </summary>
+public static class MollieOrderLock
+{
+    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> Locks = new();
+
+    /// <summary>
+    /// Acquires an async lock for the given order GUID.
+    /// Release with <see cref="IDisposable.Dispose"/>.
+    /// </summary>
+    public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
+    {
+        var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+        var acquired = await semaphore.WaitAsync(timeoutMs);
+
+        return new LockHandle(orderGuid, semaphore, acquired);
+    }
+
+    private sealed class LockHandle : IDisposable
+    {
+        private readonly Guid _orderGuid;
+        private readonly SemaphoreSlim _semaphore;
+        private readonly bool _acquired;
+        private bool _disposed;
+
+        public LockHandle(Guid orderGuid, SemaphoreSlim semaphore, bool acquired)
+        {
+            _orderGuid = orderGuid;
+            _semaphore = semaphore;
+            _acquired = acquired;
+        }
+
+        public void Dispose()
+        {
+            if (_disposed)
+                return;
+
+            _disposed = true;
+
+            if (_acquired)
+                _semaphore.Release();
+
+            // Clean up semaphore if no one holds it (current count back to 1)
+            if (_semaphore.CurrentCount == 1)
+                Locks.TryRemove(_orderGuid, out _);
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using MelveVo.Plugin.Payments.MolliePayment.Domain;
+using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
+using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Payments;
+using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Payments.Metadata;
+using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Webhooks;
+using MelveVo.Plugin.Payments.MolliePayment.Extensions;
+using MelveVo.Plugin.Payments.MolliePayment.Infrastructure.Cache;
+using MelveVo.Plugin.Payments.MolliePayment.Services.Orders;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Services.Common;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Shipping;
+
+namespace MelveVo.Plugin.Payments.MolliePayment.Services;
+
+/// <summary>
+/// Represents a plugin manager implementation
+/// </summary>
+public partial class MolliePaymentManager : IMolliePaymentManager
+{
+    public async Task<List<MollieLine>> GetLinesAsync(Order order, Currency currency, decimal amount, bool supportMultiCurrency)
+    {
+        var lines = new List<MollieLine>();
+        var currencyCode = currency.CurrencyCode;
+        var rate = GetCurrencyRate(order, currency, supportMultiCurrency);
+        var productsTotal = 0.0m;
+
+        foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
+        {
+            var product = await _productService.GetProductByIdAsync(item.ProductId);
+            var productName = product != null
+                ? await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
+                : $"Unknown ({item.ProductId}";
+
+            lines.Add(GetLine(product is { IsDownload: true } ? MollieLineType.DigitalProduct : MollieLineType.PhysicalProduct, productName, item.Quantity,
+                PriceToInt(item.PriceInclTax, ref rate),
+                PriceToInt(item.PriceExclTax, ref rate),
+                currencyCode, product?.Sku));
+
+            productsTotal += item.PriceInclTax;
+        }
+
+        var subTotalIncl = order.OrderSubtotalInclTax - productsTotal;
+        if (subTotalIncl > 0.005m)
+        {
+            var totalVat = lines.Sum(l => (l.TotalAmount.ToDecimal() - l.VatAmount.ToDecimal()));
+            var subTotalVat = Math.Max(0.0m, PriceToInt(order.OrderSubtotalExclTax, ref rate) - totalVat);
+            lines.Add(GetLine(MollieLineType.Fee, "Unlisted costs", 1, PriceToInt(subTotalIncl, ref rate), subTotalVat, currencyCode));
+        }
+
+        if (order.OrderSubTotalDiscountInclTax > 0)
+            lines.Add(GetLine(MollieLineType.Discount, "Discount", 1, -PriceToInt(order.OrderSubTotalDiscountInclTax, ref rate), -PriceToInt(order.OrderSubTotalDiscountExclTax, ref rate), currencyCode));
+
+        if (order.OrderShippingInclTax > 0)
+            lines.Add(GetLine(MollieLineType.ShippingFee, string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : order.ShippingMethod, 1,
+            PriceToInt(order.OrderShippingInclTax, ref rate),
+            PriceToInt(order.OrderShippingExclTax, ref rate),
+            currencyCode));
+
+        if (order.PaymentMethodAdditionalFeeInclTax > 0)
+            lines.Add(GetLine(MollieLineType.Fee, "Payment method costs", 1, PriceToInt(order.PaymentMethodAdditionalFeeInclTax, ref rate), PriceToInt(order.PaymentMethodAdditionalFeeExclTax, ref rate), currencyCode));
+
+        if (order.OrderDiscount > 0)
+            lines.Add(GetLine(MollieLineType.Discount, "Order discount", 1, -PriceToInt(order.OrderDiscount, ref rate), -PriceToInt(order.OrderDiscount, ref rate), currencyCode));
+
+        foreach (var gc in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
+            if(gc.UsedValue > 0)
+                lines.Add(GetLine(MollieLineType.GiftCard, "Gift card", 1, -PriceToInt(gc.UsedValue, ref rate), -PriceToInt(gc.UsedValue, ref rate), currencyCode));
+
+        if (order.RedeemedRewardPointsEntryId.HasValue)
+        {
+            var rp = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+            if (rp is { UsedAmount: > 0 })
+                lines.Add(GetLine(MollieLineType.StoreCredit, "Reward Points", 1, -PriceToInt(rp.UsedAmount, ref rate), -PriceToInt(rp.UsedAmount, ref rate), currencyCode));
+        }
+
+        LimitOrderLinesPrice(lines, amount, currencyCode);
+
+        return lines;
+    }
+}

@@ -1,11 +1,11 @@
 namespace MelveVo.Plugin.Payments.MolliePayment;
 
-public static class MollieDefaults
+public static partial class MollieDefaults
 {
     /// <summary>
     /// Base URL of the Mollie API.
     /// </summary>
-    public static string ApiBaseUrl { get; } = "https://api.mollie.com/v2/";
+    public static string ApiBaseUrl { get; } = Environment.GetEnvironmentVariable("MOLLIE_API_BASE_URL") ?? "https://api.mollie.com/v2/";
 
     /// <summary>
     /// User agent sent with requests to the Mollie API.
@@ -15,7 +15,7 @@ public static class MollieDefaults
     /// <summary>
     /// Base URL of the Components script (the browser library).
     /// </summary>
-    public static string ComponentsScriptUrl { get; } = "https://js.mollie.com/v1/mollie.js";
+    public static string ComponentsScriptUrl { get; } = Environment.GetEnvironmentVariable("MOLLIE_COMPONENTS_SCRIPT_URL") ?? "https://js.mollie.com/v1/mollie.js";
 
     /// <summary>
     /// Session key of the Mollie session token.
@@ -55,15 +55,7 @@ public static class MollieDefaults
     /// </summary>
     public static string CardTokenSessionKey { get; } = "MolliePayment_CardToken";
 
-    /// <summary>
-    /// Cache key for the last known list of Mollie payment methods.
-    /// </summary>
-    public static string MethodsCacheKey { get; } = "MolliePayment.MethodsCache";
 
-    /// <summary>
-    /// Cache key for the last known merchant profile summary.
-    /// </summary>
-    public static string ProfileCacheKey { get; } = "MolliePayment.ProfileCache";
 
     /// <summary>
     /// How long cached methods and profile data may be served before being
@@ -84,7 +76,7 @@ public static class MollieDefaults
     /// <summary>
     /// Cache key marking a refund in progress.
     /// </summary>
-    public static string RefundInProgressCacheKey { get; } = "MolliePayment.RefundInProgress";
+    public static string RefundInProgressCacheKey { get; } = "MolliePayment.RefundInProgress.{0}";
 
     /// <summary>
     /// Metadata key holding the nopCommerce order GUID on Mollie resources.
@@ -187,4 +179,55 @@ public static class MollieDefaults
     /// Mollie caps the description at 255 characters.
     /// </summary>
     public static int DescriptionMaxLength { get; } = 255;
+
+    /// <summary>
+    /// Name used as the title of the plug-in's own API errors.
+    /// </summary>
+    public static string Name => "Mollie";
+
+    public static string PaymentsEndpoint => "payments";
+    public static string MethodsEndpoint => "methods";
+    public static string AllMethodsEndpoint => "methods/all";
+    public static string MethodsResource => "payments";
+    public static string MethodsEmbedded => "methods";
+    public static string IssuersInclude => "issuers";
+    public static string ProfilesMeEndpoint => "profiles/me";
+    public static string CustomersEndpoint => "customers";
+    public static string MandatesResource => "mandates";
+
+    /// <summary>
+    /// Prefix of Mollie payment ids.
+    /// </summary>
+    public static string PaymentIdPrefix => "tr_";
+
+    /// <summary>
+    /// Route name of the host's checkout-completed page.
+    /// </summary>
+    public static string PostProcessPaymentRouteName => "CheckoutCompleted";
+
+    public static string ErrorPagePath => "ErrorMessage";
+    public static string ErrorMultyPagePath => "ErrorMessage";
+
+    public static string OkLocaleKey => "Plugins.Payments.Mollie.Messages.Ok";
+    public static string OkCheckoutLocaleKey => "Plugins.Payments.Mollie.Messages.OkCheckout";
+    public static string ContinueShoppingLocaleKey => "Plugins.Payments.Mollie.Messages.ContinueShopping";
+    public static string AddBillingAddressLocaleKey => "Plugins.Payments.Mollie.Messages.AddBillingAddress";
+    public static string AddSelectPaymentMethodLocaleKey => "Plugins.Payments.Mollie.Messages.SelectPaymentMethod";
+    public static string NoCartItemsLocaleKey => "Plugins.Payments.Mollie.Messages.NoCartItems";
+    public static string CartTotalCalculationFailedLocaleKey => "Plugins.Payments.Mollie.Messages.CartTotalCalculationFailed";
+    public static string CustomerNotFoundLocaleKey => "Plugins.Payments.Mollie.Messages.CustomerNotFound";
+    public static string OrderCreatedLocaleKey => "Plugins.Payments.Mollie.Messages.OrderCreated";
+    public static string OrderCreationErrorLocaleKey => "Plugins.Payments.Mollie.Messages.OrderCreationError";
+    public static string OrderPaymentStatusLocaleKey => "Plugins.Payments.Mollie.Messages.OrderPaymentStatus";
+    public static string PaymentCanceledLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentCanceled";
+    public static string PaymentCanceledKeepOrderLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentCanceledKeepOrder";
+    public static string PaymentClosedExceptionLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentClosed";
+    public static string PaymentCreationFailedLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentCreationFailed";
+    public static string PaymentDataLoadErrorLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentDataLoadError";
+    public static string PaymentExpiredLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentExpired";
+    public static string PaymentFailedLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentFailed";
+    public static string PaymentLinkNotFoundLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentLinkNotFound";
+    public static string PaymentPreparationExceptionLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentPreparationException";
+    public static string PaymentRejectedByMerchantLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentRejectedByMerchant";
+    public static string PaymentUpdateErrorLocaleKey => "Plugins.Payments.Mollie.Messages.PaymentUpdateError";
 }

@@ -254,13 +254,13 @@ namespace MelveVo.Plugin.Payments.MolliePayment
                 result.AuthorizationTransactionCode = payment?.Method;
                 result.SubscriptionTransactionId = payment?.MandateId ?? initialOrder.SubscriptionTransactionId;
 
-                if (status == MollieDefaults.StatusPaid)
+                if (status == MolliePaymentStatus.Paid)
                 {
                     result.CaptureTransactionId = payment.Id;
                     result.CaptureTransactionResult = status;
                     result.NewPaymentStatus = PaymentStatus.Paid;
                 }
-                else if (status == MollieDefaults.StatusAuthorized)
+                else if (status == MolliePaymentStatus.Authorized)
                 {
                     result.NewPaymentStatus = PaymentStatus.Authorized;
                 }
@@ -319,7 +319,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment
         public async Task<IList<string>> ValidatePaymentFormAsync(IFormCollection form)
         {
             var warnings = new List<string>();
-            if (form == null || _molliePaymentSettings.PaymentFlow != PaymentFlow.HostedCheckout)
+            if (form == null || _molliePaymentSettings.PaymentFlow != PaymentFlow.DirectCheckout)
                 return warnings;
 
             //validate
@@ -341,7 +341,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment
         public async Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form)
         {
             var request = new ProcessPaymentRequest();
-            if (form == null || _molliePaymentSettings.PaymentFlow != PaymentFlow.HostedCheckout)
+            if (form == null || _molliePaymentSettings.PaymentFlow != PaymentFlow.DirectCheckout)
                 return request;
 
             var method = form[MollieDefaults.MethodFieldName].ToString();
@@ -384,7 +384,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment
         /// <returns>URL</returns>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/Mollie/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/MolliePaymentSettings/Configure";
         }
 
         /// <summary>

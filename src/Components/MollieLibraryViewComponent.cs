@@ -1,4 +1,5 @@
 using System;
+using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using MelveVo.Plugin.Payments.MolliePayment.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
@@ -77,7 +78,7 @@ public class MollieLibraryViewComponent : NopViewComponent
         var settings = await _molliePaymentManager.LoadSettingsAsync(store.Id);
 
         //Load widget only in Flow = Mollie
-        if (settings.PaymentFlow != PaymentFlow.MolliePayment)
+        if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
             return Content("");
 
         //Load Widget only for pages Checkout/...
@@ -96,7 +97,7 @@ public class MollieLibraryViewComponent : NopViewComponent
             await DebugAsync("MollieLibraryViewComponent, Invoke pageName=\"" + pageName + ", MollieDefaults.ComponentsScriptUrl=" + MollieDefaults.ComponentsScriptUrl );
         }
 
-        return View("Components/MollieLibrary.cshtml");
+        return View($"{PluginLog.Folder}/Components/MollieLibrary.cshtml");
     }
     #endregion
 }

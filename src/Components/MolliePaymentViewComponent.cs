@@ -53,7 +53,7 @@ public class MolliePaymentViewComponent : NopViewComponent
     private readonly MolliePaymentSettings _settings;
     private readonly TestDataPlugin _testDataPlugin;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _zendatraLogger;
+    private readonly FNSLogger _zendatraLogger;
 
     #endregion
 
@@ -76,7 +76,7 @@ public class MolliePaymentViewComponent : NopViewComponent
         OrderSettings orderSettings,
         MolliePaymentSettings molliePaymentSettings,
         TestDataPlugin vsn,
-        ZENDATRALogger zendatraLogger)
+        FNSLogger zendatraLogger)
     {
         _molliePaymentManager = molliePaymentManager;
         _orderTotalCalculationService = orderTotalCalculationService;
@@ -289,7 +289,7 @@ public class MolliePaymentViewComponent : NopViewComponent
                 Id = method.Id,
                 Description = string.IsNullOrWhiteSpace(method.Description) ? method.Id : method.Description,
                 ImageUrl = method.Image?.Svg ?? method.Image?.Size2x ?? method.Image?.Size1x,
-                ShowCardComponents = MolliePaymentStatus.Is(method.Id, MollieDefaults.MolliePaymentMethodIdPayByCard)
+                ShowCardComponents = MolliePaymentStatus.Is(method.Id, MollieMethodId.CreditCard)
             };
 
             foreach (var issuer in method.Issuers ?? new List<MollieIssuer>())

@@ -349,7 +349,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
 
             var selection = new MollieMethodSelection { Method = method, Issuer = issuer, CardToken = cardToken };
 
-            if (settings.PaymentFlow == PaymentFlow.OnDemand && !selection.HasMethod && isAjax)
+            if (settings.PaymentFlow == PaymentFlow.DirectCheckout && !selection.HasMethod && isAjax)
             {
                 var noMethodMessage = await _localizationService.GetResourceAsync(MollieDefaults.AddSelectPaymentMethodLocaleKey);
                 return ErrorJson(noMethodMessage);

@@ -24,7 +24,6 @@ using global::Nop.Web.Framework.Mvc.Filters;
 using MelveVo.Plugin.Payments.MolliePayment.Components;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
-using MelveVo.Plugin.Payments.MolliePayment.Factories;
 using MelveVo.Plugin.Payments.MolliePayment.Models;
 using MelveVo.Plugin.Payments.MolliePayment.Services;
 
@@ -86,7 +85,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
 
         private string GetViewPath( string message)
         {
-            return $@"{PluginLog.Folder}/{message}.log";
+            return $@"{PluginLog.Folder}/{message}.cshtml";
         }
 
         private async Task NotifyLicenseMessageAsync()
@@ -290,7 +289,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
             molliePaymentSettings.CreateOrderMode = (CreateOrderMode)model.CreateOrderModeId;
             molliePaymentSettings.PaymentFlow = (PaymentFlow)model.PaymentFlowId;
 
-            if (molliePaymentSettings.PaymentFlow == PaymentFlow.OneOff)
+            if (molliePaymentSettings.PaymentFlow == PaymentFlow.DirectCheckout)
             {
                 molliePaymentSettings.CreateOrderMode = CreateOrderMode.AfterPayment;
             }

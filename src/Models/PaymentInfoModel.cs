@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Models
         public string IssuerFieldName => MollieDefaults.IssuerFieldName;
         public string CardTokenFieldName => MollieDefaults.CardTokenFieldName;
 
-        public bool IsDirect => PaymentFlow == PaymentFlow.Direct && Methods.Count > 0;
+        public bool IsDirect => PaymentFlow == PaymentFlow.DirectCheckout && Methods.Count > 0;
 
         public IList<string> Warnings { get; set; }
 

@@ -42,12 +42,12 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// <summary>
         /// Returns a converted amount and the target currency.
         /// </summary>
-        Task<(decimal Amount, Currency Currency)> GetCurrencyAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency);
+        Task<(decimal amount, Currency currency)> GetCurrencyAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency);
 
         /// <summary>
         /// Returns amount converted into an order's currency and the target currency.
         /// </summary>
-        Task<(decimal Amount, Currency Currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency);
+        Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency);
 
         Task<Domain.Api.MolliePayment> CreatePaymentForOrderAsync(Order order, Customer customer, Store store, string redirectUrl, string cancelUrl, MollieMethodSelection selection = null);
         /// <summary>

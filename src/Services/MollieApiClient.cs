@@ -16,7 +16,7 @@ public class MollieApiClient : IMollieApiClient
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger _logger;
     private readonly bool _debugMode;
-    private readonly ZENDATRALogger _zendatraLogger;
+    private readonly FNSLogger _zendatraLogger;
 
     private static readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings
     {
@@ -33,7 +33,7 @@ public class MollieApiClient : IMollieApiClient
         IHttpClientFactory httpClientFactory,
         ILogger logger,
         MolliePaymentSettings molliePaymentSettings,
-        ZENDATRALogger zendatraLogger)
+        FNSLogger zendatraLogger)
     {
         _httpClientFactory = httpClientFactory;
         _logger = logger;
@@ -275,7 +275,7 @@ public class MollieApiClient : IMollieApiClient
 
         var response = await ExecuteAsync<MollieList>(HttpMethod.Get, $"{MollieDefaults.MethodsEndpoint}{query}", null, apiKey);
 
-        return response?.GetEmbedded<MollieMethod>(MollieDefaults.MethodsResource) ?? new List<MollieMethod>();
+        return response?.GetEmbedded<MollieMethod>(MollieDefaults.MethodsEmbedded) ?? new List<MollieMethod>();
     }
 
     public virtual async Task<IList<MollieMethod>> GetAllMethodsAsync(string? locale, string apiKey)

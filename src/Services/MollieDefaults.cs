@@ -2,7 +2,7 @@ using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using Nop.Core;
 using Nop.Core.Caching;
 
-namespace MelveVo.Plugin.Payments.MolliePayment.Services
+namespace MelveVo.Plugin.Payments.MolliePayment
 {
     public static partial class MollieDefaults
     {
@@ -21,10 +21,6 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// </summary>
         public static string OptionalApiKeyMark => "#";
 
-        /// <summary>
-        /// Gets a webhook URL
-        /// </summary>
-        public static string WebhookUrl => "Plugins/PaymentMollie/Webhook";
 
         /// <summary>
         /// Gets a order payment callback URL
@@ -36,45 +32,21 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// </summary>
         public static string PaymentReturnUrl => "Plugins/PaymentMollie/Return/{0}";
 
-        /// <summary>
-        /// Gets a custom value containing the selected payment method
-        /// </summary>
-        public static string MethodCustomValue => "MollieSelectedMethod";
 
-        /// <summary>
-        /// Gets a custom value containing the selected issuer (e.g. iDEAL bank)
-        /// </summary>
-        public static string IssuerCustomValue => "MollieSelectedIssuer";
 
         /// <summary>
         /// Gets a metadata key holding the nopCommerce order id
         /// </summary>
         public static string MetadataOrderId => "nopOrderId";
 
-        /// <summary>
-        /// Gets a metadata key holding the nopCommerce order public GUID
-        /// </summary>
-        public static string MetadataOrderGuid => "nopOrderGuid";
 
-        /// <summary>
-        /// Gets a metadata key holding the nopCommerce store id
-        /// </summary>
-        public static string MetadataStoreId => "nopStoreId";
 
-        /// <summary>
-        /// Gets a metadata key holding the nopCommerce customer GUID
-        /// </summary>
-        public static string MetadataCustomerGuid => "nopCustomerGuid";
 
         /// <summary>
         /// Gets a metadata key holding the local shopping cart row id (recurring mandates)
         /// </summary>
         public static string MetadataShoppingCartId => "nopShoppingCartItemId";
 
-        /// <summary>
-        /// Gets a metadata key holding the current mode (test or live)
-        /// </summary>
-        public static string MetadataMode => "mode";
 
         /// <summary>
         /// Cache key for the list of payment methods available for the current order

@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services;
 /// </summary>
 public class MollieException : Exception
 {
-    public MollieException(int status, string title, string detail, string field, string rawBody)
+    public MollieException(int status, string title, string detail, string field = null, string rawBody = null)
         : base(BuildMessage(status, title, detail, field))
     {
         Status = status;

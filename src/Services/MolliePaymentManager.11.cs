@@ -50,9 +50,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             if (equal && (discrepancy < 0.005M))
             {
-                if (_logEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogAsync(mollieResponseStr.ToString());
+                    await LogDebugAsync(mollieResponseStr.ToString());
                 }
                 return;
             }
@@ -64,13 +64,13 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 return;
             }
 
-            if (_logEnabled)
+            if (_showDebugInfo)
             {
-                await LogAsync(mollieResponseStr.ToString());
+                await LogDebugAsync(mollieResponseStr.ToString());
             }
 
             var errorStr = new StringBuilder();
-            errorStr.AppendLine($"Difference between mollie amount {payment.Amount} and calculated Amount {RefundFormattedAmount(currencyAmount)} {currency.CurrencyCode}, order {order.Id}, is too large.");
+            errorStr.AppendLine($"Difference between mollie amount {payment.Amount} and calculated Amount {FormatAmount(currencyAmount)} {currency.CurrencyCode}, order {order.Id}, is too large.");
 
             if (settings.SupportMultiCurrency)
             {
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             }
 
             var key = new CacheKey(string.Format(MollieDefaults.RefundInProgressCacheKey, order.Id));
-            var inProgress = await _staticCache.GetAsync<bool>(key, () => false);
+            var inProgress = await _staticCacheManager.GetAsync<bool>(key, () => false);
 
             if (inProgress)
             {
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             else if (_orderProcessingService.CanPartiallyRefundOffline(order, delta))
             {
                 await _orderProcessingService.PartiallyRefundOfflineAsync(order, delta);
-                await SaveOrderNoteAsync(order, $"Mollie payment {payment.Id} is in status 'refunded'. Refunded amount of {payment.AmountRefunded}, {RefundFormattedAmount(delta)} refunded to customer.");
+                await SaveOrderNoteAsync(order, $"Mollie payment {payment.Id} is in status 'refunded'. Refunded amount of {payment.AmountRefunded}, {FormatAmount(delta)} refunded to customer.");
             }
             else
             {

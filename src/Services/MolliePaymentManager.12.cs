@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var order = voidPaymentRequest.Order;
                 var settings = await LoadSettingsAsync(order.StoreId);
                 string apiKey = GetApiKey(settings);
-                string transactionId = GetTransactionId(order);
+                string transactionId = GetOrderPaymentId(order);
 
                 if (transactionId == null)
                 {
@@ -30,12 +30,12 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
                 try
                 {
-                    var payment = await _mollieApiClient.GetPaymentAsync(transactionId, apiKey);
+                    var payment = await _apiClient.GetPaymentAsync(transactionId, apiKey);
                     string s = (payment?.Status ?? string.Empty).ToLowerInvariant();
 
                     if (payment?.IsCancelable == true)
                     {
-                        payment = await _mollieApiClient.CancelPaymentAsync(transactionId, apiKey);
+                        payment = await _apiClient.CancelPaymentAsync(transactionId, apiKey);
 
                         await SaveOrderNoteAsync(
                             order,
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                     }
                     else if (s == MolliePaymentStatus.Authorized)
                     {
-                        await _mollieApiClient.ReleaseAuthorizationAsync(transactionId, apiKey);
+                        await _apiClient.ReleaseAuthorizationAsync(transactionId, apiKey);
 
                         await SaveOrderNoteAsync(
                             order,
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 {
                     if (_showDebugInfo)
                     {
-                        await WriteLogAsync($"Order #{order.Id} {mollieException.Message}");
+                        await LogDebugAsync($"Order #{order.Id} {mollieException.Message}");
                     }
 
                     result.AddError(mollieException.Message);
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 {
                     if (_showDebugInfo)
                     {
-                        await WriteLogAsync($"Order #{order.Id} {ex.Message}");
+                        await LogDebugAsync($"Order #{order.Id} {ex.Message}");
                     }
 
                     result.AddError((ex.InnerException != null) ? ex.InnerException.Message : ex.Message);

@@ -54,28 +54,28 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 RedirectUrl = redirectUrl,
                 CancelUrl = cancelUrl,
                 WebhookUrl = GetWebhookUrl(settings),
-                Locale = await GetMollieLocaleAsync(order.CustomerLanguageId),
-                Metadata = BuildOrderMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString()),
-                CaptureMode = GetCaptureMode(settings),
-                BillingAddress = await MapAddressAsync(billingAddress, customer?.Email),
-                ShippingAddress = await MapAddressAsync(shippingAddress, customer?.Email)
+                Locale = await GetDefaultRedirectLocaleAsync(order.CustomerLanguageId),
+                Metadata = CreateMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString()),
+                CaptureMode = GetTransactModeValue(settings),
+                BillingAddress = await BuildAddressAsync(billingAddress, customer?.Email),
+                ShippingAddress = await BuildAddressAsync(shippingAddress, customer?.Email)
             };
 
             if (settings.SendOrderLines)
-                request.Lines = await BuildOrderLinesAsync(order, currency, amount, settings.SupportMultiCurrency);
+                request.Lines = await GetLinesAsync(order, currency, amount, settings.SupportMultiCurrency);
 
-            ApplyMethodSelection(request, selection ?? GetSelectionFromOrder(order), settings);
+            ApplySelection(request, selection ?? GetSelectionFromOrder(order), settings);
 
-            // Recurring order? Use Mollie recurring (sequenceType=recurring).
+            // Recurring order? Its first payment creates the mandate (sequenceType=first).
             if (await IsRecurringOrderAsync(order))
             {
-                request.SequenceType = "recurring";
+                request.SequenceType = MollieSequenceType.First;
                 request.CustomerId = await GetOrCreateMollieCustomerIdAsync(customer, store, settings);
                 request.CaptureMode = null;
             }
 
-            if (_debugLogging)
-                await this.LogAsync($"CreatePaymentForOrder: orderId={order.Id}, amount={request.Amount}, flow={settings.PaymentFlow}, method={request.Method ?? "<none>"}, issuer={request.Issuer}, cardToken={(string.IsNullOrEmpty(request.CardToken) ? "<none>" : "<set>")}, lines={request.Lines?.Count ?? 0}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"CreatePaymentForOrder: orderId={order.Id}, amount={request.Amount}, flow={settings.PaymentFlow}, method={request.Method ?? "<none>"}, issuer={request.Issuer}, cardToken={(string.IsNullOrEmpty(request.CardToken) ? "<none>" : "<set>")}, lines={request.Lines?.Count ?? 0}");
 
             return await CreatePaymentWithRequestAsync(request, apiKey);
         }
@@ -118,28 +118,28 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 RedirectUrl = redirectUrl,
                 CancelUrl = cancelUrl,
                 WebhookUrl = GetWebhookUrl(settings),
-                Locale = await GetMollieLocaleAsync(0), // Default for cart
-                Metadata = BuildOrderMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString()),
-                CaptureMode = GetCaptureMode(settings),
-                BillingAddress = await MapAddressAsync(billingAddress, customer?.Email),
-                ShippingAddress = await MapAddressAsync(shippingAddress, customer?.Email)
+                Locale = await GetDefaultRedirectLocaleAsync(0), // Default for cart
+                Metadata = CreateMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString()),
+                CaptureMode = GetTransactModeValue(settings),
+                BillingAddress = await BuildAddressAsync(billingAddress, customer?.Email),
+                ShippingAddress = await BuildAddressAsync(shippingAddress, customer?.Email)
             };
 
             if (settings.SendOrderLines)
-                request.Lines = await BuildOrderLinesAsync(cart, customer, mollieCurrency, amount);
+                request.Lines = await GetMolliePaymentLinesAsync(mollieCurrency, cart, customer, amount);
 
-            ApplyMethodSelection(request, selection, settings);
+            ApplySelection(request, selection, settings);
 
-            // Recurring cart? Use Mollie recurring (sequenceType=recurring).
+            // Recurring cart? Its first payment creates the mandate (sequenceType=first).
             if (await IsRecurringCartAsync(cart))
             {
-                request.SequenceType = "recurring";
+                request.SequenceType = MollieSequenceType.First;
                 request.CustomerId = await GetOrCreateMollieCustomerIdAsync(customer, store, settings);
                 request.CaptureMode = null;
             }
 
-            if (_debugLogging)
-                await this.LogAsync($"CreatePaymentForCart: guid={orderGuid}, amount={request.Amount}, flow={settings.PaymentFlow}, method={request.Method ?? "<none>"}, issuer={request.Issuer}, cardToken={(string.IsNullOrEmpty(request.CardToken) ? "<none>" : "<set>")}, lines={request.Lines?.Count ?? 0}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"CreatePaymentForCart: guid={orderGuid}, amount={request.Amount}, flow={settings.PaymentFlow}, method={request.Method ?? "<none>"}, issuer={request.Issuer}, cardToken={(string.IsNullOrEmpty(request.CardToken) ? "<none>" : "<set>")}, lines={request.Lines?.Count ?? 0}");
 
             return await CreatePaymentWithRequestAsync(request, apiKey);
         }
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             var customer = await _customerService.GetCustomerByIdAsync(initialOrder.CustomerId);
             var store = await _storeContext.GetCurrentStoreAsync();
 
-            var mollieCustomerId = await GetOrCreateMollieCustomerIdAsync(customer, initialOrder.StoreId, settings);
+            var mollieCustomerId = await GetOrCreateMollieCustomerIdAsync(customer, store, settings);
 
             // Resolve the Mollie mandate to charge against.
             var mandateId = IsMandateId(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;
@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 // Fallback: ask Mollie for the customer attached to the first payment.
                 if (IsPaymentId(initialOrder.AuthorizationTransactionId))
                 {
-                    var firstPayment = await _mollieApiClient.GetPaymentAsync(initialOrder.AuthorizationTransactionId, apiKey);
+                    var firstPayment = await _apiClient.GetPaymentAsync(initialOrder.AuthorizationTransactionId, apiKey);
                     if (string.IsNullOrWhiteSpace(mollieCustomerId))
                         mollieCustomerId = firstPayment?.CustomerId;
 
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             if (mandateId == null)
             {
-                var mandates = await _mollieApiClient.GetMandatesAsync(mollieCustomerId, apiKey);
+                var mandates = await _apiClient.GetMandatesAsync(mollieCustomerId, apiKey);
                 mandateId = mandates.FirstOrDefault(m => m.IsValid)?.Id;
             }
 
@@ -204,18 +204,18 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 Amount = MollieAmount.Create(amount, currency.CurrencyCode),
                 Description = BuildDescription(settings, initialOrder.CustomOrderNumber + " (recurring)"),
                 WebhookUrl = GetWebhookUrl(settings),
-                Locale = await GetMollieLocaleAsync(initialOrder.CustomerLanguageId),
-                Metadata = BuildOrderMetadata(processPaymentRequest.OrderGuid, customer, store, "recurring"),
-                SequenceType = "recurring",
+                Locale = await GetDefaultRedirectLocaleAsync(initialOrder.CustomerLanguageId),
+                Metadata = CreateMetadata(processPaymentRequest.OrderGuid, customer, store, "recurring"),
+                SequenceType = MollieSequenceType.Recurring,
                 CustomerId = mollieCustomerId,
                 MandateId = mandateId
             };
 
             // Recurring charges are immediate — never pass a capture mode with sequenceType=recurring.
-            if (_debugLogging)
-                await this.LogAsync($"CreateRecurringPayment: orderId={initialOrder.Id}, guid={processPaymentRequest.OrderGuid}, amount={request.Amount}, customerId={mollieCustomerId}, mandateId={mandateId}");
+            if (_showDebugInfo)
+                await LogDebugAsync($"CreateRecurringPayment: orderId={initialOrder.Id}, guid={processPaymentRequest.OrderGuid}, amount={request.Amount}, customerId={mollieCustomerId}, mandateId={mandateId}");
 
-            return await _mollieApiClient.CreatePaymentAsync(request, apiKey, null);
+            return await _apiClient.CreatePaymentAsync(request, apiKey, null);
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         {
             var settings = await LoadSettingsAsync(storeId);
             var apiKey = GetApiKey(settings);
-            return await _mollieApiClient.GetPaymentAsync(paymentId, apiKey);
+            return await _apiClient.GetPaymentAsync(paymentId, apiKey);
         }
 
         /// <summary>

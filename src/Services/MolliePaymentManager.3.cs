@@ -56,11 +56,11 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var capture = await _apiClient.CreateCaptureAsync(
                     paymentId,
                     MollieAmount.Create(orderTotalInCurrency.amount, orderTotalInCurrency.currency.CurrencyCode),
-                    GetDescription(settings, order.CustomOrderNumber),
+                    BuildDescription(settings, order.CustomOrderNumber),
                     GetApiKey(settings));
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger(
+                    await LogDebugAsync(
                         $"CaptureAsync: order {order.Id} paymentId {paymentId} captureId {capture?.Id} - Status: {capture?.Status}");
                 }
                 if (capture == null || string.Equals(capture.Status, "failed", StringComparison.OrdinalIgnoreCase))
@@ -75,17 +75,17 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             }
             catch (MollieException ex)
             {
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger($"CaptureAsync: order {order.Id} Exception {ex.Message}");
+                    await LogDebugAsync($"CaptureAsync: order {order.Id} Exception {ex.Message}");
                 }
                 result.AddError(ex.Message);
             }
             catch (Exception ex)
             {
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger($"CaptureAsync: order {order.Id} Exception {ex.Message}");
+                    await LogDebugAsync($"CaptureAsync: order {order.Id} Exception {ex.Message}");
                 }
                 result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
             }
@@ -127,9 +127,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                     GetApiKey(settings)
                     );
 
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger(
+                    await LogDebugAsync(
                         $"RefundAsync: order {order.Id} paymentId {paymentId} refundId {refund?.Id} - Status: {refund?.Status} amount {refund?.Amount}");
                 }
 
@@ -149,17 +149,17 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             }
             catch (MollieException ex)
             {
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger($"RefundAsync: order {order.Id} Exception {ex.Message}");
+                    await LogDebugAsync($"RefundAsync: order {order.Id} Exception {ex.Message}");
                 }
                 result.AddError(ex.Message);
             }
             catch (Exception ex)
             {
-                if (_verboseLogging)
+                if (_showDebugInfo)
                 {
-                    await Logger($"RefundAsync: order {order.Id} Exception {ex.Message}");
+                    await LogDebugAsync($"RefundAsync: order {order.Id} Exception {ex.Message}");
                 }
                 result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
             }
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var settings = await LoadSettingsAsync(order.StoreId);
                 var apiKey = GetApiKey(settings);
                 var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-                var mandateId = await GetOrCreateCustomerSpecificMandateIdAsync(customer, order.StoreId, settings);
+                var mandateId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeContext.GetCurrentStoreAsync(), settings);
 
                 var subscriptionId = !string.IsNullOrWhiteSpace(order.SubscriptionTransactionId)
                     ? order.SubscriptionTransactionId

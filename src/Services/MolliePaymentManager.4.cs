@@ -38,13 +38,13 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             //try to get an existing customer by ID
             var apiKey = GetApiKey(settings);
-            var customerMollieKey = z(settings);
-            var customerMollieId = await tg.GetAttributeAsync<string>(customer, customerMollieKey, store.Id);
+            var customerMollieKey = GetCustomerIdAttributeName(settings);
+            var customerMollieId = await _genericAttributeService.GetAttributeAsync<string>(customer, customerMollieKey, store.Id);
             if (!string.IsNullOrWhiteSpace(customerMollieId))
             {
                 try
                 {
-                    var mollieGetApi = await td.GetCustomerAsync(customerMollieId, apiKey);
+                    var mollieGetApi = await _apiClient.GetCustomerAsync(customerMollieId, apiKey);
                     if (mollieGetApi is not null && !string.IsNullOrWhiteSpace(mollieGetApi.Id))
                         return mollieGetApi.Id;
                 }
@@ -54,8 +54,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 }
             }
 
-            var billingAddress = await tf.GetCustomerBillingAddressAsync(customer);
-            var name = await tf.GetCustomerFullNameAsync(customer);
+            var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
+            var name = await _customerService.GetCustomerFullNameAsync(customer);
             if (string.IsNullOrWhiteSpace(name) && billingAddress is not null)
                 name = $"{billingAddress.FirstName} {billingAddress.LastName}".Trim();
 
@@ -72,17 +72,17 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             };
 
             //create a new customer
-            var created = await td.CreateCustomerAsync(
+            var created = await _apiClient.CreateCustomerAsync(
                 string.IsNullOrWhiteSpace(name) ? null : name,
                 email,
-                await i(0),
+                await GetDefaultRedirectLocaleAsync(0),
                 metadata,
                 apiKey);
 
             //save customer ID in customer properties
-            await tg.SaveAttributeAsync(customer, customerMollieKey, created.Id, store.Id);
-            if (uf)
-                await a($"Mollie customer '{created.Id}' was created for customer '{customer.Id}' in store '{store.Id}'");
+            await _genericAttributeService.SaveAttributeAsync(customer, customerMollieKey, created.Id, store.Id);
+            if (_showDebugInfo)
+                await LogDebugAsync($"Mollie customer '{created.Id}' was created for customer '{customer.Id}' in store '{store.Id}'");
 
             return created.Id;
         }
@@ -94,11 +94,11 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// <returns>A task that returns true if the order contains recurring products; otherwise false</returns>
         public virtual async Task<bool> IsRecurringOrderAsync(Order order)
         {
-            var productIds = (await tk.GetOrderItemsAsync(order.Id)).Select(oi => oi.ProductId).Distinct().ToArray();
+            var productIds = (await _orderService.GetOrderItemsAsync(order.Id)).Select(oi => oi.ProductId).Distinct().ToArray();
             var isRecurring = productIds.Any();
 
             if (isRecurring)
-                isRecurring = await tj.HasAnyRecurringProductAsync(productIds);
+                isRecurring = await _productService.HasAnyRecurringProductAsync(productIds);
 
             return isRecurring;
         }
@@ -113,7 +113,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             var isRecurring = cart?.Any() is true;
 
             if (isRecurring)
-                isRecurring = await tm.ShoppingCartIsRecurringAsync(cart);
+                isRecurring = await _shoppingCartService.ShoppingCartIsRecurringAsync(cart);
 
             return isRecurring;
         }
@@ -128,9 +128,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false)
         {
             if (error)
-                await ub.ErrorAsync(note);
+                await _logger.ErrorAsync(note);
 
-            await tk.InsertOrderNoteAsync(new OrderNote
+            await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
                 Note = note,
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// <param name="order">Order</param>
         /// <param name="payment">Mollie payment</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        private async Task AddPaymentDetailsAsync(Order order, MolliePayment payment)
+        private async Task AddPaymentDetailsAsync(Order order, Domain.Api.MolliePayment payment)
         {
             if (order is null || payment is null)
                 return;
@@ -159,7 +159,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 if (keyValues.Any())
                 {
                     //load the latest order
-                    var currentOrder = await tk.GetOrderByGuidAsync(order.OrderGuid);
+                    var currentOrder = await _orderService.GetOrderByGuidAsync(order.OrderGuid);
                     currentOrder ??= order;
 
                     //get order custom values
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
                         //save custom values
                         currentOrder.CustomValuesXml = customValues.SerializeToXml();
-                        await tk.UpdateOrderAsync(currentOrder);
+                        await _orderService.UpdateOrderAsync(currentOrder);
                         noteText = "The additional information was saved in the database.";
                     }
 
@@ -194,18 +194,18 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 }
 
                 //logging
-                if (uf)
-                    await a($"The additional information for the order {order.Id} is equal to the following: {PaymentDetailsHelper.FormatLogDetails(paymentDetails)} {noteText}");
+                if (_showDebugInfo)
+                    await LogDebugAsync($"The additional information for the order {order.Id} is equal to the following: {PaymentDetailsHelper.FormatLogDetails(paymentDetails)} {noteText}");
             }
             catch (Exception ex)
             {
                 //logging
                 try
                 {
-                    if (uf)
-                        await a($"Adding payment information for the order {order.Id}: {ex.Message}");
+                    if (_showDebugInfo)
+                        await LogDebugAsync($"Adding payment information for the order {order.Id}: {ex.Message}");
 
-                    await ub.WarningAsync($"Adding payment information for the order {order.Id}: {ex.Message}", ex);
+                    await _logger.WarningAsync($"Adding payment information for the order {order.Id}: {ex.Message}", ex);
                 }
                 catch
                 {

@@ -1,11 +1,6 @@
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
-using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Payments;
-using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Payments.Metadata;
-using MelveVo.Plugin.Payments.MolliePayment.Domain.Api.Webhooks;
-using MelveVo.Plugin.Payments.MolliePayment.Extensions;
 using MelveVo.Plugin.Payments.MolliePayment.Infrastructure.Cache;
-using MelveVo.Plugin.Payments.MolliePayment.Services.Orders;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Domain.Directory;
@@ -42,7 +37,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
                 ? await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
                 : $"Unknown ({item.ProductId}";
 
-            lines.Add(GetLine(product is { IsDownload: true } ? MollieLineType.DigitalProduct : MollieLineType.PhysicalProduct, productName, item.Quantity,
+            lines.Add(CreateLine(product is { IsDownload: true } ? MollieLineType.DigitalProduct : MollieLineType.PhysicalProduct, productName, item.Quantity,
                 PriceToInt(item.PriceInclTax, ref rate),
                 PriceToInt(item.PriceExclTax, ref rate),
                 currencyCode, product?.Sku));
@@ -55,36 +50,36 @@ public partial class MolliePaymentManager : IMolliePaymentManager
         {
             var totalVat = lines.Sum(l => (l.TotalAmount.ToDecimal() - l.VatAmount.ToDecimal()));
             var subTotalVat = Math.Max(0.0m, PriceToInt(order.OrderSubtotalExclTax, ref rate) - totalVat);
-            lines.Add(GetLine(MollieLineType.Fee, "Unlisted costs", 1, PriceToInt(subTotalIncl, ref rate), subTotalVat, currencyCode));
+            lines.Add(CreateLine(MollieLineType.Fee, "Unlisted costs", 1, PriceToInt(subTotalIncl, ref rate), subTotalVat, currencyCode));
         }
 
         if (order.OrderSubTotalDiscountInclTax > 0)
-            lines.Add(GetLine(MollieLineType.Discount, "Discount", 1, -PriceToInt(order.OrderSubTotalDiscountInclTax, ref rate), -PriceToInt(order.OrderSubTotalDiscountExclTax, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Discount, "Discount", 1, -PriceToInt(order.OrderSubTotalDiscountInclTax, ref rate), -PriceToInt(order.OrderSubTotalDiscountExclTax, ref rate), currencyCode));
 
         if (order.OrderShippingInclTax > 0)
-            lines.Add(GetLine(MollieLineType.ShippingFee, string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : order.ShippingMethod, 1,
+            lines.Add(CreateLine(MollieLineType.ShippingFee, string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : order.ShippingMethod, 1,
             PriceToInt(order.OrderShippingInclTax, ref rate),
             PriceToInt(order.OrderShippingExclTax, ref rate),
             currencyCode));
 
         if (order.PaymentMethodAdditionalFeeInclTax > 0)
-            lines.Add(GetLine(MollieLineType.Fee, "Payment method costs", 1, PriceToInt(order.PaymentMethodAdditionalFeeInclTax, ref rate), PriceToInt(order.PaymentMethodAdditionalFeeExclTax, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Fee, "Payment method costs", 1, PriceToInt(order.PaymentMethodAdditionalFeeInclTax, ref rate), PriceToInt(order.PaymentMethodAdditionalFeeExclTax, ref rate), currencyCode));
 
         if (order.OrderDiscount > 0)
-            lines.Add(GetLine(MollieLineType.Discount, "Order discount", 1, -PriceToInt(order.OrderDiscount, ref rate), -PriceToInt(order.OrderDiscount, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Discount, "Order discount", 1, -PriceToInt(order.OrderDiscount, ref rate), -PriceToInt(order.OrderDiscount, ref rate), currencyCode));
 
         foreach (var gc in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
             if(gc.UsedValue > 0)
-                lines.Add(GetLine(MollieLineType.GiftCard, "Gift card", 1, -PriceToInt(gc.UsedValue, ref rate), -PriceToInt(gc.UsedValue, ref rate), currencyCode));
+                lines.Add(CreateLine(MollieLineType.GiftCard, "Gift card", 1, -PriceToInt(gc.UsedValue, ref rate), -PriceToInt(gc.UsedValue, ref rate), currencyCode));
 
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
             var rp = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (rp is { UsedAmount: > 0 })
-                lines.Add(GetLine(MollieLineType.StoreCredit, "Reward Points", 1, -PriceToInt(rp.UsedAmount, ref rate), -PriceToInt(rp.UsedAmount, ref rate), currencyCode));
+                lines.Add(CreateLine(MollieLineType.StoreCredit, "Reward Points", 1, -PriceToInt(rp.UsedAmount, ref rate), -PriceToInt(rp.UsedAmount, ref rate), currencyCode));
         }
 
-        LimitOrderLinesPrice(lines, amount, currencyCode);
+        AppendBalanceLine(lines, amount, currencyCode);
 
         return lines;
     }

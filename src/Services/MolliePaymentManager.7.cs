@@ -23,7 +23,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
     /// </summary>
     /// <param name="payment">Mollie payment details.</param>
     /// <param name="order">Local order instance.</param>
-    public virtual async Task UpdateOrderFromPaymentAsync(
+    public virtual async Task CheckPaymentAsync(
         MelveVo.Plugin.Payments.MolliePayment.Domain.Api.MolliePayment payment,
         Nop.Core.Domain.Orders.Order order)
     {
@@ -47,16 +47,16 @@ public partial class MolliePaymentManager : IMolliePaymentManager
         var oldStatus = order.AuthorizationTransactionResult ?? "";
         var statusChanged = !string.Equals(oldStatus, newStatus, StringComparison.OrdinalIgnoreCase);
 
-        if (_loggingEnabled)
+        if (_showDebugInfo)
         {
-            await SafeLogAsync(
+            await LogDebugAsync(
                 $"Mollie update order {order.Id} ({order.PaymentStatus}). Payment {payment.Id} => {newStatus} (old={oldStatus}). Method={payment.Method}");
         }
 
         var changed = false;
 
         // 保底寫 TransactionId
-        if (TransactionIdMayBePaymentId(payment.Id)
+        if (IsPaymentId(payment.Id)
             && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
         {
             order.AuthorizationTransactionId = payment.Id;
@@ -97,29 +97,29 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
             await SaveOrderNoteAsync(order, noteBuilder.ToString(), false, false);
 
-            await StoreCurrencyAmountsAsync(payment, order);
-            await StoreCurrencyIdAsync(payment.Method, order);
+            await ProcessPaymentOrderStatusAsync(order, payment);
+            await SaveOrderPaymentMethodAsync(order, payment.Method);
         }
 
         if (newStatus is "paid" or "authorized")
-            await ApplySuccessfulPaymentAsync(order, payment);
+            await AddPaymentDetailsAsync(order, payment);
 
         // 依 Mollie 狀態對應 nop order/payment 狀態
         switch (newStatus)
         {
             case "paid":
-                await FinalizeOrderPaidAsync(payment, order, settings);
+                await CompleteCompletePaidOrder(payment, order, settings);
                 break;
             case "authorized":
-                await FinalizeOrderAuthorizedAsync(payment, order, settings);
+                await CompleteAuthorizedOrderAsync(payment, order, settings);
                 break;
             case "canceled":
             case "expired":
             case "failed":
                 if (order.PaymentStatus == PaymentStatus.Authorized
-                    && _voidPaymentService.CanVoidOffline(order))
+                    && _orderProcessingService.CanVoidOffline(order))
                 {
-                    await _voidPaymentService.VoidOfflineAsync(order);
+                    await _orderProcessingService.VoidOfflineAsync(order);
                     await SaveOrderNoteAsync(order, $"Mollie payment {payment.Id} = {newStatus} (void)", false, false);
                 }
                 break;

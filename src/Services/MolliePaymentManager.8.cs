@@ -46,7 +46,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
             transCurrency.AppendLine($"Order currency total (3): {amount}");
         }
 
-        if (_enablingTransCurrencyLogMessages)
+        if (_showDebugInfo)
             await LogMessageAsync(transCurrency.ToString());
 
         return (amount, currency);
@@ -76,7 +76,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
             transCurrency.AppendLine($"Order currency total (2) -> {amount}");
         }
 
-        if (_enablingTransCurrencyLogMessages)
+        if (_showDebugInfo)
             await LogMessageAsync(transCurrency.ToString());
 
         return (amount, currency);
@@ -91,15 +91,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
     private async Task LogMessageAsync(string message)
     {
-        if(_enablingTransCurrencyLogMessages && _logger != null)
-            await _logger.LogMessageAsync(message);
-    }
-
-    private async Task<string?> GetCustomerCurrencyAsync(Customer? customer, MolliePaymentSettings settings, int storeId)
-    {
-        return customer == null
-            ? null
-            : await _genericAttributeService.GetAttributeAsync<string>(customer,
-                GetCustomerCurrencyAttributeName(settings), storeId);
+        if(_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 }

@@ -41,13 +41,13 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
         return new MollieAddress
         {
-            GivenName = Truncate(address.FirstName, 255),
-            FamilyName = Truncate(address.LastName, 255),
-            OrganizationName = string.IsNullOrWhiteSpace(address.Company) ? null : Truncate(address.Company, 255),
-            StreetAndNumber = Truncate(address.Address1, 255),
-            StreetAdditional = string.IsNullOrWhiteSpace(address.Address2) ? null : Truncate(address.Address2, 255),
+            GivenName = TrimTo(address.FirstName, 255),
+            FamilyName = TrimTo(address.LastName, 255),
+            OrganizationName = string.IsNullOrWhiteSpace(address.Company) ? null : TrimTo(address.Company, 255),
+            StreetAndNumber = TrimTo(address.Address1, 255),
+            StreetAdditional = string.IsNullOrWhiteSpace(address.Address2) ? null : TrimTo(address.Address2, 255),
             PostalCode = string.IsNullOrWhiteSpace(address.ZipPostalCode) ? null : address.ZipPostalCode.Trim(),
-            City = Truncate(address.City, 255),
+            City = TrimTo(address.City, 255),
             Region = stateProvince is null
                 ? null
                 : string.IsNullOrWhiteSpace(stateProvince.Abbreviation)
@@ -72,7 +72,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
         if (_orderProcessingService.CanMarkOrderAsAuthorized(order))
         {
-            await SaveOrderInformationAsync(payment, order, settings);
+            await CheckAmountAsync(payment, order, settings);
             await _orderProcessingService.MarkAsAuthorizedAsync(order);
 
             var note = new StringBuilder();
@@ -98,7 +98,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
         if (_orderProcessingService.CanMarkOrderAsPaid(order))
         {
-            await SaveOrderInformationAsync(payment, order, settings);
+            await CheckAmountAsync(payment, order, settings);
 
             if (!(!string.IsNullOrWhiteSpace(order.CaptureTransactionId)
                 && order.CaptureTransactionId.StartsWith("tr_", StringComparison.OrdinalIgnoreCase)))
@@ -112,7 +112,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
             await _orderProcessingService.MarkOrderAsPaidAsync(order);
         }
 
-        await CompleteOrderAsPartiallyPaidAsync(payment, order, settings);
+        await RefundAsync(payment, order, settings);
     }
 
     /// <summary>
@@ -122,8 +122,8 @@ public partial class MolliePaymentManager : IMolliePaymentManager
         Domain.Api.MolliePayment payment,
         Order order)
     {
-        if (string.Equals(payment.SequenceType, SequenceType.First, StringComparison.OrdinalIgnoreCase)
-            && HasMandate(payment.MandateId)
+        if (string.Equals(payment.SequenceType, MollieSequenceType.First, StringComparison.OrdinalIgnoreCase)
+            && IsMandateId(payment.MandateId)
             && !string.Equals(order.SubscriptionTransactionId, payment.MandateId,
                 StringComparison.OrdinalIgnoreCase))
         {

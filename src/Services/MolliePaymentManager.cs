@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
-using MelveVo.Plugin.Payments.MolliePayment.Features;
+using MelveVo.Plugin.Payments.MolliePayment.Helpers;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         private readonly ShoppingCartSettings _shoppingCartSettings;
         private readonly MolliePaymentSettings _molliePaymentSettings;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger _zendatraLogger;
+        private readonly FNSLogger _zendatraLogger;
 
         #endregion
 
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             CurrencySettings currencySettings,
             ShoppingCartSettings shoppingCartSettings,
             MolliePaymentSettings molliePaymentSettings,
-            ZENDATRALogger zendatraLogger)
+            FNSLogger zendatraLogger)
         {
             _apiClient = apiClient;
             _addressService = addressService;
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         {
             if (_zendatraLogger != null)
             {
-                await _zendatraLogger.DebugSimpleAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
                 return;
             }
 
@@ -159,6 +159,43 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         private static bool IsTestKey(string apiKey)
         {
             return !string.IsNullOrWhiteSpace(apiKey) && apiKey.StartsWith("test_", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsPaymentId(string id)
+        {
+            return !string.IsNullOrWhiteSpace(id) && id.StartsWith(MollieDefaults.PaymentIdPrefix, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsMandateId(string id)
+        {
+            return !string.IsNullOrWhiteSpace(id) && id.StartsWith("mdt_", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static decimal PriceToInt(decimal price, ref decimal rate)
+        {
+            return price * rate;
+        }
+
+        private async Task<decimal> Round(decimal price)
+        {
+            return await _priceCalculationService.RoundPriceAsync(price);
+        }
+
+        /// <summary>
+        /// Creates the payment; when Mollie rejects the order lines, once more without them.
+        /// </summary>
+        private async Task<Domain.Api.MolliePayment> CreatePaymentWithRequestAsync(MollieCreatePaymentRequest request, string apiKey)
+        {
+            try
+            {
+                return await _apiClient.CreatePaymentAsync(request, apiKey);
+            }
+            catch (MollieException exception) when (exception.IsLinesError && request.Lines != null)
+            {
+                await _logger.WarningAsync("Mollie: order lines rejected, payment created without them: " + exception.Message, exception);
+                request.Lines = null;
+                return await _apiClient.CreatePaymentAsync(request, apiKey);
+            }
         }
 
         private static string TrimTo(string value, int maxLength)
@@ -218,9 +255,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (workingLanguage == null)
                 workingLanguage = await _workContext.GetWorkingLanguageAsync();
 
-            string locale = workingLanguage == null ? null : MollieLanguages.GetLocaleFromUniqueSeoCode(workingLanguage.UniqueSeoCode);
+            string locale = workingLanguage == null ? null : MollieLocaleHelper.Map(workingLanguage.UniqueSeoCode);
 
-            return MollieLanguages.IsSupportedRedirectLocale(locale) ? locale : null;
+            return MollieLocaleHelper.SupportedLocales.Contains(locale) ? locale : null;
         }
 
         /// <summary>
@@ -234,7 +271,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             return "manual";
         }
 
-        private static string NormalizeCountryCode(string value)
+        private static string NormalizePhone(string value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;
@@ -259,7 +296,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 GivenName = address.FirstName,
                 FamilyName = address.LastName,
                 Email = string.IsNullOrWhiteSpace(address.Email) ? fallbackEmail : address.Email,
-                Phone = NormalizeCountryCode(address.PhoneNumber),
+                Phone = NormalizePhone(address.PhoneNumber),
                 OrganizationName = address.Company,
                 StreetAndNumber = address.Address1,
                 StreetAdditional = address.Address2,
@@ -345,7 +382,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             {
                 try
                 {
-                    Profile profile = await _apiClient.GetCurrentProfileAsync(apiKey);
+                    MollieProfile profile = await _apiClient.GetCurrentProfileAsync(apiKey);
                     return profile?.Id;
                 }
                 catch (Exception exception)
@@ -473,7 +510,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (request == null || selection == null || !selection.HasMethod)
                 return;
 
-            if (settings != null && (MolliePaymentFlow)settings.PaymentFlow != MolliePaymentFlow.Redirect)
+            if (settings != null && settings.PaymentFlow != PaymentFlow.DirectCheckout)
                 return;
 
             request.Method = selection.Method.Trim().ToLowerInvariant();
@@ -492,16 +529,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// </summary>
         public virtual async Task<(decimal amount, Currency currency)> GetCurrencyAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency)
         {
-            Currency currency = supportMultiCurrency ? await _currencyService.GetCurrencyByCodeAsync(currencyCode) : null;
-
-            if (currency == null)
-            {
-                currency = await _currencyService.GetPrimaryStoreCurrencyAsync();
-                if (!_currencySettings.DisplayCurrencyLabel)
-                    amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, await _workContext.GetWorkingCurrencyAsync());
-            }
-
-            return (amount, currency);
+            return await CalcAsync(amount, currencyCode, supportMultiCurrency);
         }
 
         /// <summary>
@@ -511,16 +539,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// </summary>
         public virtual async Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency)
         {
-            Currency currency = supportMultiCurrency ? await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) : null;
-
-            if (currency == null)
-            {
-                currency = await _currencyService.GetPrimaryStoreCurrencyAsync();
-                if (!_currencySettings.DisplayCurrencyLabel)
-                    amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode));
-            }
-
-            return (amount, currency);
+            return await CalcAsync(amount, order, supportMultiCurrency);
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (workingLanguage == null)
                 workingLanguage = await _workContext.GetWorkingLanguageAsync();
 
-            string locale = workingLanguage == null ? null : MollieLocaleHelper.Map(workingLanguage.UniqueSeoCode);
+            string locale = workingLanguage == null ? null : MollieLocaleHelper.Map(workingLanguage.LanguageCulture);
 
             return MollieLocaleHelper.SupportedLocales.Contains(locale) ? locale : null;
         }

@@ -357,6 +357,7 @@ namespace Nop.Services.Plugins
     {
         IList<PluginDescriptor> GetPluginDescriptors();
         Task InstallPluginAsync(string systemName);
+        Task UpdatePluginAsync(string systemName);
         Task UninstallPluginAsync(string systemName);
     }
 }

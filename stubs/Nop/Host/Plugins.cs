@@ -42,20 +42,23 @@ internal class WidgetPluginManager(IServiceProvider services, NopPluginRegistry 
 internal class PluginService(IServiceProvider services, NopPluginRegistry registry) : IPluginService
 {
     public IList<PluginDescriptor> GetPluginDescriptors() => registry.Descriptors.ToList();
-    public Task InstallPluginAsync(string systemName) => SetInstalledAsync(systemName, true);
-    public Task UninstallPluginAsync(string systemName) => SetInstalledAsync(systemName, false);
+    public Task InstallPluginAsync(string systemName) => RunAsync(systemName, d => !d.Installed, p => p.InstallAsync(), d => d.Installed = true);
+    public Task UninstallPluginAsync(string systemName) => RunAsync(systemName, d => d.Installed, p => p.UninstallAsync(), d => d.Installed = false);
 
-    private async Task SetInstalledAsync(string systemName, bool installed)
+    public Task UpdatePluginAsync(string systemName) => RunAsync(systemName, d => d.Installed ? true : throw new NopException($"Plugin '{systemName}' is not installed"),
+        p => p.UpdateAsync(p.PluginDescriptor?.Version, p.PluginDescriptor?.Version), _ => { });
+
+    private async Task RunAsync(string systemName, Func<PluginDescriptor, bool> needed, Func<IPlugin, Task> call, Action<PluginDescriptor> done)
     {
         var descriptor = registry.Find(systemName) ?? throw new NopException($"Plugin '{systemName}' is not registered");
-        if (descriptor.Installed == installed)
+        if (!needed(descriptor))
             return;
         var plugin = (IPlugin)services.GetRequiredService(descriptor.PluginType);
         var previous = NopEngine.Ambient.Value;
         NopEngine.Ambient.Value = services;
-        try { await (installed ? plugin.InstallAsync() : plugin.UninstallAsync()); }
+        try { await call(plugin); }
         finally { NopEngine.Ambient.Value = previous; }
-        descriptor.Installed = installed;
+        done(descriptor);
     }
 }
 

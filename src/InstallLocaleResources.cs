@@ -21,9 +21,18 @@ namespace MelveVo.Plugin.Payments.MolliePayment
             await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(Load());
         }
 
+        /// <summary>
+        /// Adds the resource strings that are missing; those that exist keep their (edited) values.
+        /// </summary>
         public static async Task UpdateAsync()
         {
-            await InstallAsync();
+            var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
+            var missing = new Dictionary<string, string>();
+            foreach (var (name, value) in Load())
+                if (await localizationService.GetResourceAsync(name) == name)
+                    missing[name] = value;
+            if (missing.Count > 0)
+                await localizationService.AddOrUpdateLocaleResourceAsync(missing);
         }
 
         public static async Task UnInstallAsync(string prefix)

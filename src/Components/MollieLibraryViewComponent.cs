@@ -77,7 +77,7 @@ public class MollieLibraryViewComponent : NopViewComponent
         var store = await _storeContext.GetCurrentStoreAsync();
         var settings = await _molliePaymentManager.LoadSettingsAsync(store.Id);
 
-        //Load widget only in Flow = Mollie
+        //Load widget only in direct checkout
         if (settings.PaymentFlow != PaymentFlow.DirectCheckout)
             return Content("");
 

@@ -523,9 +523,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         }
 
         /// <summary>
-        /// Gets the amount that is charged: in the order currency when multi-currency checkout is used
-        /// (the amount comes from nopCommerce, so no exchange rate is needed), otherwise in the primary
-        /// store currency (exchanged when necessary).
+        /// Gets the amount that is charged: a primary-currency amount converted into the given currency
+        /// when multi-currency checkout is used, otherwise in the primary store currency.
         /// </summary>
         public virtual async Task<(decimal amount, Currency currency)> GetCurrencyAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency)
         {
@@ -533,9 +532,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         }
 
         /// <summary>
-        /// Gets the amount (in the order currency) and the Mollie currency to charge an order in.
-        /// When the shop supports multiple currencies, the order currency is used directly - the order
-        /// and shipping totals are already in the customer currency.
+        /// Gets the amount and the Mollie currency to charge an order in. When the shop supports multiple
+        /// currencies, the order's (primary-currency) amount is converted with the order's currency rate.
         /// </summary>
         public virtual async Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency)
         {

@@ -55,8 +55,6 @@ public static partial class MollieDefaults
     /// </summary>
     public static string CardTokenSessionKey { get; } = "MolliePayment_CardToken";
 
-
-
     /// <summary>
     /// How long cached methods and profile data may be served before being
     /// refreshed from Mollie.

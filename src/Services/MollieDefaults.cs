@@ -21,7 +21,6 @@ namespace MelveVo.Plugin.Payments.MolliePayment
         /// </summary>
         public static string OptionalApiKeyMark => "#";
 
-
         /// <summary>
         /// Gets a order payment callback URL
         /// </summary>
@@ -32,21 +31,15 @@ namespace MelveVo.Plugin.Payments.MolliePayment
         /// </summary>
         public static string PaymentReturnUrl => "Plugins/PaymentMollie/Return/{0}";
 
-
-
         /// <summary>
         /// Gets a metadata key holding the nopCommerce order id
         /// </summary>
         public static string MetadataOrderId => "nopOrderId";
 
-
-
-
         /// <summary>
         /// Gets a metadata key holding the local shopping cart row id (recurring mandates)
         /// </summary>
         public static string MetadataShoppingCartId => "nopShoppingCartItemId";
-
 
         /// <summary>
         /// Cache key for the list of payment methods available for the current order

@@ -19,7 +19,7 @@ public class AdminTests
 
     // a request without the browser's cookies and redirects, to see the raw answer
     private static Task<HttpResponseMessage> RawAsync(Shop shop, string path, Dictionary<string, string> form = null) =>
-        new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).SendAsync(new(form == null ? HttpMethod.Get : HttpMethod.Post, shop.Url + path)
+        Steps.Http.SendAsync(new(form == null ? HttpMethod.Get : HttpMethod.Post, shop.Url + path)
             { Content = form == null ? null : new FormUrlEncodedContent(form) });
 
     private static async Task<string> LogAsync(Shop shop) =>

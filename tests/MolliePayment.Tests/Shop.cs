@@ -110,7 +110,7 @@ public sealed class Browser
 
     /// <summary>Chooses an outcome on Mollie's hosted checkout page.</summary>
     public Task<string> PayAsync(string action = "pay", string method = "creditcard") =>
-        PostAsync(Current.AbsolutePath, new Dictionary<string, string> { ["action"] = action, ["method"] = method, ["cardHolder"] = "J. Doe", ["cardNumber"] = "4111111111111111" });
+        PostAsync(Current.AbsolutePath, Steps.PayForm(action, method));
 
     /// <summary>The fields a browser would post from the page's form, in order; checkboxes as checked.</summary>
     public List<KeyValuePair<string, string>> FormFields(string html)

@@ -34,7 +34,11 @@ public static class Steps
 
     /// <summary>Chooses an outcome on Mollie's page without following the way back: the store only hears Mollie's webhook.</summary>
     public static Task PayAtMollieAsync(string paymentId, string action = "pay") => Http.PostAsync($"{Shop.Mollie}/checkout/{paymentId}",
-        new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = action, ["method"] = "creditcard", ["cardHolder"] = "J. Doe", ["cardNumber"] = "4111111111111111" }));
+        new FormUrlEncodedContent(PayForm(action)));
+
+    /// <summary>The outcome and the card a customer enters on Mollie's page.</summary>
+    public static Dictionary<string, string> PayForm(string action, string method = "creditcard") =>
+        new() { ["action"] = action, ["method"] = method, ["cardHolder"] = "J. Doe", ["cardNumber"] = "4111111111111111" };
 
     /// <summary>Posts Mollie's webhook call for a payment id to the store.</summary>
     public static Task<HttpResponseMessage> WebhookAsync(this Shop shop, string id) =>

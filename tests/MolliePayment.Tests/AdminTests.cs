@@ -112,6 +112,25 @@ public class AdminTests
     }
 
     [Fact]
+    public async Task A_second_save_from_the_page_a_save_returned_keeps_its_method_choice_and_shows_an_invalid_value()
+    {
+        await using var shop = await Shop.StartAsync(settings: F("ApiKey", ""));
+        Task<string> SaveAsync(string page, params string[] kv) => shop.Browser.PostAsync(Configure, shop.Browser.FormFields(page)
+            .Where(f => f.Key != "SelectedMethodIds" && !kv.Contains(f.Key)).Concat(F(kv)).Append(new("save", "save")));
+
+        var page = await SaveAsync(await shop.Browser.GetAsync(Configure), "ApiKey", Shop.ApiKey);
+        page = await SaveAsync(page, "SelectedMethodIds", "ideal");
+        Assert.Equal("ideal", (await SettingsAsync(shop)).EnabledMethods);
+
+        page = await SaveAsync(page, "ApiKey", "mistyped", "SelectedMethodIds", "ideal");
+        await SaveAsync(page, "ApiKey", Shop.ApiKey);
+        Assert.Equal("ideal", (await SettingsAsync(shop)).EnabledMethods);
+
+        page = await shop.ConfigureAsync(F("AdditionalFee", "abc"));
+        Assert.Contains("The value &#x27;abc&#x27; is not valid", page);
+    }
+
+    [Fact]
     public async Task Store_scope_saves_an_overridden_setting_for_that_store_only()
     {
         await using var shop = await Shop.StartAsync();

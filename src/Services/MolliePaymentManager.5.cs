@@ -29,6 +29,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             var currencyCode = currency.CurrencyCode;
             var language = await _workContext.GetWorkingLanguageAsync();
             var adjustment = 0.0M;
+            //an amount in the primary store currency, converted into the payment currency and rounded to its decimals
+            async Task<decimal> Round(decimal price) => await _priceCalculationService.RoundPriceAsync(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, currency), currency);
 
             #region products
 

@@ -176,11 +176,6 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             return price * rate;
         }
 
-        private async Task<decimal> Round(decimal price)
-        {
-            return await _priceCalculationService.RoundPriceAsync(price);
-        }
-
         /// <summary>
         /// Creates the payment; when Mollie rejects the order lines, once more without them.
         /// </summary>

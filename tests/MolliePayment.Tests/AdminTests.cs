@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Payments;
@@ -289,6 +290,21 @@ public class AdminTests
         var dashboard = WebUtility.HtmlDecode(await shop.Browser.GetAsync($"{Shop.Mollie}/dashboard/{shop.Browser.PaymentId}"));
         Assert.Matches($"\"Barista e-book\"[^}}]*\"value\": \"{ebookLine}\"", dashboard);
         Assert.DoesNotContain(amount.Contains("USD") ? "EUR" : "USD", dashboard);
+    }
+
+    [Fact]
+    public async Task Lines_of_a_payment_started_from_the_cart_are_converted_into_the_customer_currency()
+    {
+        await using var shop = await Shop.StartAsync(settings: F("PaymentFlowId", "0", "SupportMultiCurrency", "true"));
+        await shop.Browser.PostAsync("/switchcurrency", F("code", "USD"));
+
+        await shop.Browser.GetAsync("/Plugins/MolliePayment/Start?method=creditcard");
+        var payment = await Steps.PaymentAsync(shop.Browser.PaymentId);
+
+        string Text(JsonNode amount) => $"{amount["value"]} {amount["currency"]}";
+        Assert.Equal("53.16 USD", Text(payment["amount"]));
+        Assert.Equal(["Coffee mug 33.28 USD", "Barista e-book 13.30 USD", "Shipping cost 6.59 USD", "Rounding difference -0.01 USD"],
+            payment["lines"].AsArray().Select(l => $"{l["description"]} {Text(l["totalAmount"])}"));
     }
 
     [Fact]

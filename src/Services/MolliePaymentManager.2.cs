@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             var customer = await _customerService.GetCustomerByIdAsync(initialOrder.CustomerId);
             var store = await _storeContext.GetCurrentStoreAsync();
 
-            var mollieCustomerId = await GetOrCreateMollieCustomerIdAsync(customer, store, settings);
+            var mollieCustomerId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeService.GetStoreByIdAsync(initialOrder.StoreId), settings);
 
             // Resolve the Mollie mandate to charge against.
             var mandateId = IsMandateId(initialOrder.SubscriptionTransactionId) ? initialOrder.SubscriptionTransactionId : null;

@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var settings = await LoadSettingsAsync(order.StoreId);
                 var apiKey = GetApiKey(settings);
                 var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-                var mandateId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeContext.GetCurrentStoreAsync(), settings);
+                var mandateId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeService.GetStoreByIdAsync(order.StoreId), settings);
 
                 var subscriptionId = !string.IsNullOrWhiteSpace(order.SubscriptionTransactionId)
                     ? order.SubscriptionTransactionId

@@ -28,6 +28,7 @@ using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
+using Nop.Services.Stores;
 using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Payments.MolliePayment.Services
@@ -62,6 +63,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         private readonly IStaticCacheManager _staticCacheManager;
         private readonly IWorkContext _workContext;
         private readonly IStoreContext _storeContext;
+        private readonly IStoreService _storeService;
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
         private readonly CurrencySettings _currencySettings;
@@ -97,6 +99,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             IStaticCacheManager staticCacheManager,
             IWorkContext workContext,
             IStoreContext storeContext,
+            IStoreService storeService,
             IWebHelper webHelper,
             ILogger logger,
             CurrencySettings currencySettings,
@@ -127,6 +130,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             _staticCacheManager = staticCacheManager;
             _workContext = workContext;
             _storeContext = storeContext;
+            _storeService = storeService;
             _webHelper = webHelper;
             _logger = logger;
             _currencySettings = currencySettings;

@@ -91,15 +91,17 @@ public class AdminOrderTests
     }
 
     [Fact]
-    public async Task A_subscription_is_charged_on_its_mandate_until_the_recurring_payment_is_canceled()
+    public async Task A_subscription_of_the_second_store_is_charged_on_its_mandate_from_the_first_store_until_it_is_canceled()
     {
         await using var shop = await Shop.StartAsync(settings: Steps.Hosted);
-        await shop.Browser.PostAsync("/removefromcart", []);
-        await shop.Browser.PostAsync("/addtocart", new Dictionary<string, string> { ["productId"] = "3" });
-        var first = await shop.ConfirmAsync();
-        await shop.Browser.PayAsync();
+        var secondStore = new Browser(shop.Url.Replace("127.0.0.1", "localhost"));
+        await secondStore.PostAsync("/removefromcart", []);
+        await secondStore.PostAsync("/addtocart", new Dictionary<string, string> { ["productId"] = "3" });
+        await secondStore.PostAsync("/checkout", new Dictionary<string, string> { ["nextstep"] = "confirm" });
+        await secondStore.PayAsync();
 
-        first = await shop.OrderAsync(first.Id);
+        var first = await shop.LastOrderAsync();
+        Assert.Equal((2, PaymentStatus.Paid), (first.StoreId, first.PaymentStatus));
         var payment = await Steps.PaymentAsync(first.AuthorizationTransactionId);
         Assert.Equal("first", payment["sequenceType"].ToString());
         Assert.StartsWith("cst_", payment["customerId"].ToString());

@@ -109,6 +109,10 @@ public class CheckoutTests
         order = await shop.OrderAsync(order.Id);
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
         Assert.Equal(second, order.AuthorizationTransactionId);
+
+        // an order that isn't the customer's: the host's challenge leads to its home page
+        await shop.Browser.GetAsync("/Plugins/MolliePayment/Redirect?orderId=9999");
+        Assert.Equal(("/", System.Net.HttpStatusCode.OK), (shop.Browser.Current.AbsolutePath, shop.Browser.Status));
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 // Stand-in for the nopCommerce host (no registry serves it): plug-in registry and managers, and the host wiring (AddNopHost, AddNopSettings, AddNopPlugin, UseNopPlugins).
 
+using Microsoft.AspNetCore.Authentication.Cookies;
+
 namespace Nop.Web.Framework.Infrastructure.Extensions;
 
 internal class NopPluginRegistry
@@ -87,6 +89,7 @@ public static class NopHostExtensions
         services.AddHttpClient(NopHttpDefaults.DefaultHttpClient);
         services.AddDistributedMemoryCache();
         services.AddSession(o => { o.Cookie.Name = ".Nop.Session"; o.Cookie.HttpOnly = true; o.Cookie.IsEssential = true; });
+        services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o => o.LoginPath = "/"); // a challenge leads to the home page
         services.TryAddSingleton<NopDataStore>();
         services.TryAddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
         Registry(services);

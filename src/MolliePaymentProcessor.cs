@@ -417,7 +417,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment
                 SkipPaymentInfo = true,
                 SupportMultiCurrency = false,
                 SendOrderLines = true,
-                Description = "<p>You will be redirected to the Mollie payment page to choose your payment method and complete the payment.</p>",
+                Description = "Order {reference}",
                 RedirectionTip = "",
                 AdditionalFee = decimal.Zero,
                 AdditionalFeePercentage = false,

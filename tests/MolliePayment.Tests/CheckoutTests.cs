@@ -21,6 +21,7 @@ public class CheckoutTests
         await shop.Browser.PostAsync("/checkout", new Dictionary<string, string> { ["nextstep"] = "confirm" });
         Assert.StartsWith(Shop.Mollie, shop.Browser.Current.ToString());
         var paymentId = shop.Browser.PaymentId;
+        Assert.Equal("Order 1", (await Steps.PaymentAsync(paymentId))["description"].ToString());
 
         var page = await shop.Browser.PayAsync();
 

@@ -116,15 +116,13 @@ public class AdminTests
     public async Task A_second_save_from_the_page_a_save_returned_keeps_its_method_choice_and_shows_an_invalid_value()
     {
         await using var shop = await Shop.StartAsync(settings: F("ApiKey", ""));
-        Task<string> SaveAsync(string page, params string[] kv) => shop.Browser.PostAsync(Configure, shop.Browser.FormFields(page)
-            .Where(f => f.Key != "SelectedMethodIds" && !kv.Contains(f.Key)).Concat(F(kv)).Append(new("save", "save")));
 
-        var page = await SaveAsync(await shop.Browser.GetAsync(Configure), "ApiKey", Shop.ApiKey);
-        page = await SaveAsync(page, "SelectedMethodIds", "ideal");
+        var page = await shop.ConfigureAsync();
+        page = await shop.ConfigureAsync(F("SelectedMethodIds", "ideal"), page);
         Assert.Equal("ideal", (await SettingsAsync(shop)).EnabledMethods);
 
-        page = await SaveAsync(page, "ApiKey", "mistyped", "SelectedMethodIds", "ideal");
-        await SaveAsync(page, "ApiKey", Shop.ApiKey);
+        page = await shop.ConfigureAsync(F("ApiKey", "mistyped", "SelectedMethodIds", "ideal"), page);
+        await shop.ConfigureAsync(page: page);
         Assert.Equal("ideal", (await SettingsAsync(shop)).EnabledMethods);
 
         page = await shop.ConfigureAsync(F("AdditionalFee", "abc"));

@@ -47,10 +47,10 @@ public sealed class Shop : IAsyncDisposable
         return shop;
     }
 
-    /// <summary>Saves the Configure page with the given fields over its current values.</summary>
-    public async Task<string> ConfigureAsync(Dictionary<string, string> settings = null)
+    /// <summary>Saves the Configure page (as it is now, or a page already shown) with the given fields over its values.</summary>
+    public async Task<string> ConfigureAsync(Dictionary<string, string> settings = null, string page = null)
     {
-        var page = await Browser.GetAsync("/Admin/MolliePaymentSettings/Configure");
+        page ??= await Browser.GetAsync("/Admin/MolliePaymentSettings/Configure");
         var values = new Dictionary<string, string> { ["ApiKey"] = ApiKey, ["UseSandbox"] = "true", ["save"] = "save" };
         foreach (var (key, value) in settings ?? new())
             values[key] = value;

@@ -85,7 +85,7 @@ public class MollieLibraryViewComponent : NopViewComponent
         string pageName = "";
         try
         {
-            pageName = (string)RouteData.Values["action"] ?? "";
+            pageName = (string)RouteData.Values["controller"] ?? "";
         }
         catch { pageName = ""; }
         if (pageName.IndexOf("checkout", StringComparison.InvariantCultureIgnoreCase) < 0)

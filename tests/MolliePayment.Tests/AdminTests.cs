@@ -1,11 +1,15 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using MelveVo.Plugin.Payments.MolliePayment.Components;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
+using Microsoft.AspNetCore.Mvc.ViewComponents;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Orders;
+using Nop.Web.Framework.Infrastructure;
 using Xunit;
 
 namespace MelveVo.Plugin.Payments.MolliePayment.Tests;
@@ -254,6 +258,11 @@ public class AdminTests
 
         Assert.Contains(script, await shop.Browser.GetAsync("/checkout"));
         Assert.DoesNotContain(script, await shop.Browser.GetAsync("/"));
+
+        // a step of a multi-step checkout (Checkout/PaymentInfo) loads it too
+        var component = ActivatorUtilities.CreateInstance<MollieLibraryViewComponent>(shop.Services.CreateScope().ServiceProvider);
+        component.ViewComponentContext = new() { ViewContext = new() { RouteData = new() { Values = { ["controller"] = "Checkout", ["action"] = "PaymentInfo" } } } };
+        Assert.IsType<ViewViewComponentResult>(await component.InvokeAsync(PublicWidgetZones.BodyEndHtmlTagBefore, null));
 
         await shop.ConfigureAsync(F("PaymentFlowId", "10"));
         Assert.DoesNotContain(script, await shop.Browser.GetAsync("/checkout"));

@@ -16,11 +16,14 @@ public static class MollieOrderLock
     /// <summary>
     /// Acquires an async lock for the given order GUID.
     /// Release with <see cref="IDisposable.Dispose"/>.
+    /// Throws <see cref="TimeoutException"/> when the lock is not acquired in time.
     /// </summary>
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
         var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
         var acquired = await semaphore.WaitAsync(timeoutMs);
+        if (!acquired)
+            throw new TimeoutException($"The order {orderGuid} is still being processed by another request.");
 
         return new LockHandle(orderGuid, semaphore, acquired);
     }

@@ -264,8 +264,6 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
         private static bool UsesCard(PaymentData data)
         {
             return IsMethod(data.Method, "creditcard")
-                || IsMethod(data.Method, "voucher")
-                || IsMethod(data.Method, "giftcard")
                 || (string.IsNullOrWhiteSpace(data.Method)
                     && (!string.IsNullOrWhiteSpace(data.CardLabel) || !string.IsNullOrWhiteSpace(data.CardNumber)));
         }

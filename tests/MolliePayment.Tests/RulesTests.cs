@@ -55,6 +55,22 @@ public class RulesTests
     }
 
     [Fact]
+    public void Voucher_and_gift_card_details_name_their_issuer()
+    {
+        Assert.Equal("Voucher Edenred", PaymentDetailsHelper.FormatPaidWith(PaymentDetailsHelper.GetData(Payment("voucher", new { issuer = "edenred" }))));
+        Assert.Equal("Gift card Fashioncheque", PaymentDetailsHelper.FormatPaidWith(PaymentDetailsHelper.GetData(Payment("giftcard", new { giftCards = new[] { new { issuer = "fashioncheque" } } }))));
+    }
+
+    [Fact]
+    public async Task An_order_lock_held_by_another_request_times_out_with_an_error()
+    {
+        var orderGuid = Guid.NewGuid();
+        using var held = await MollieOrderLock.LockAsync(orderGuid);
+
+        await Assert.ThrowsAsync<TimeoutException>(() => MollieOrderLock.LockAsync(orderGuid, 10));
+    }
+
+    [Fact]
     public void Bank_payment_details_mask_the_account()
     {
         var data = PaymentDetailsHelper.GetData(Payment("ideal", new

@@ -201,6 +201,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             {
                 await _logger.WarningAsync($"An error occured while cancelling subscription for order {order.Id}: {exc.Message}", exc, null);
                 await SaveOrderNoteAsync(order, "An error occured while cancelling subscription: " + exc.Message, true, false);
+                //a mandate that Mollie no longer has is revoked already
+                if (exc is not MollieException { IsNotFound: true })
+                    result.AddError(exc.Message);
             }
             return result;
         }

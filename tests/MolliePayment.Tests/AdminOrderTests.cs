@@ -119,6 +119,11 @@ public class AdminOrderTests
         Assert.Equal(first.SubscriptionTransactionId, charge["mandateId"].ToString());
         Assert.Null(charge["_links"]["checkout"]);
 
+        await shop.ConfigureAsync(new() { ["ApiKey"] = "test-mistyped" });
+        Assert.Contains("Error: ", await shop.AdminAsync(first.Id, "cancel", recurringId: recurring.Id));
+        Assert.True((await shop.Get<IOrderService>().SearchRecurringPaymentsAsync(first.Id)).Single().IsActive);
+        await shop.ConfigureAsync();
+
         await shop.AdminAsync(first.Id, "cancel", recurringId: recurring.Id);
 
         Assert.Equal(0, (int)(await Steps.MollieAsync($"customers/{payment["customerId"]}/mandates"))["count"]);

@@ -444,7 +444,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 catch (Exception exception)
                 {
                     await _logger.ErrorAsync("Mollie: Could not retrieve payment methods: " + exception.Message, exception);
-                    return new List<MollieMethod>();
+                    //not cached, so the next checkout asks Mollie again
+                    return null;
                 }
             });
 

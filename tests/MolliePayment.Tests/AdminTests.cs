@@ -2,6 +2,8 @@ using System.Net;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Payments.MolliePayment.Components;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
+using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
+using MelveVo.Plugin.Payments.MolliePayment.Services;
 using Microsoft.AspNetCore.Mvc.ViewComponents;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Cms;
@@ -210,6 +212,26 @@ public class AdminTests
 
         await shop.ConfigureAsync(F("RedirectionTip", "<b>Pay</b> now"));
         Assert.Contains("<p>&lt;b&gt;Pay&lt;/b&gt; now</p>", await shop.Browser.GetAsync("/checkout"));
+    }
+
+    // Mollie's API client with a first method lookup that fails, as on a dropped connection
+    private class FailingOnceApiClient(IHttpClientFactory factory, Nop.Services.Logging.ILogger logger, MolliePaymentSettings settings, FNSLogger log)
+        : MollieApiClient(factory, logger, settings, log)
+    {
+        private int _calls;
+        public override Task<IList<MollieMethod>> GetMethodsAsync(MollieAmount amount, string locale, string billingCountry, string sequenceType, string apiKey, bool includeIssuers = false) =>
+            _calls++ == 0 ? throw new HttpRequestException("Connection refused") : base.GetMethodsAsync(amount, locale, billingCountry, sequenceType, apiKey, includeIssuers);
+    }
+
+    [Fact]
+    public async Task A_failed_method_lookup_is_asked_again_at_the_next_checkout()
+    {
+        await using var shop = await Shop.StartAsync();
+        var services = shop.Services.CreateScope().ServiceProvider;
+        var manager = ActivatorUtilities.CreateInstance<MolliePaymentManager>(services, ActivatorUtilities.CreateInstance<FailingOnceApiClient>(services));
+
+        Assert.Empty(await manager.GetAvailableMethodsAsync(null, 10m, "EUR", "en_US", "NL", false));
+        Assert.Contains(await manager.GetAvailableMethodsAsync(null, 10m, "EUR", "en_US", "NL", false), m => m.Id == "ideal");
     }
 
     [Fact]

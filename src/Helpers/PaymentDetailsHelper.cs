@@ -312,11 +312,11 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                 secondPart.Add("consumer");
             }
 
-            if (IsMethod(data.CardSecurity, "normal"))
+            if (IsMethod(data.CardSecurity, "3dsecure"))
             {
                 secondPart.Add("secured");
             }
-            else if (IsMethod(data.CardSecurity, "none") && !hasWallet)
+            else if (IsMethod(data.CardSecurity, "normal") && !hasWallet)
             {
                 secondPart.Add("unsecured");
             }

@@ -50,8 +50,9 @@ public class RulesTests
 
         var values = PaymentDetailsHelper.GetValues(data).ToDictionary(v => v.Key, v => v.Value);
 
-        Assert.Equal("Card Visa ···· 4242 (credit card secured)", values[PaymentDetailsHelper.PaidWithName]);
+        Assert.Equal("Card Visa ···· 4242 (credit card unsecured)", values[PaymentDetailsHelper.PaidWithName]);
         Assert.Equal("Jan Jansen (cardholder)", values[PaymentDetailsHelper.PayerAccountName]);
+        Assert.Equal("Card ···· 4242 (secured)", PaymentDetailsHelper.FormatPaidWith(PaymentDetailsHelper.GetData(Payment("creditcard", new { cardNumber = "4242", cardSecurity = "3dsecure" }))));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -20,12 +21,18 @@ public static class MollieOrderLock
     /// </summary>
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
-        var acquired = await semaphore.WaitAsync(timeoutMs);
-        if (!acquired)
-            throw new TimeoutException($"The order {orderGuid} is still being processed by another request.");
+        while (true)
+        {
+            var semaphore = Locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            var acquired = await semaphore.WaitAsync(timeoutMs);
+            if (!acquired)
+                throw new TimeoutException($"The order {orderGuid} is still being processed by another request.");
 
-        return new LockHandle(orderGuid, semaphore, acquired);
+            // A semaphore its last holder has removed is passed on: the waiter moves to the order's current one
+            if (Locks.TryGetValue(orderGuid, out var current) && current == semaphore)
+                return new LockHandle(orderGuid, semaphore, acquired);
+            semaphore.Release();
+        }
     }
 
     private sealed class LockHandle : IDisposable
@@ -49,12 +56,11 @@ public static class MollieOrderLock
 
             _disposed = true;
 
+            // Clean up the semaphore while it is still held, so that no request can take it after its removal
+            Locks.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(_orderGuid, _semaphore));
+
             if (_acquired)
                 _semaphore.Release();
-
-            // Clean up semaphore if no one holds it (current count back to 1)
-            if (_semaphore.CurrentCount == 1)
-                Locks.TryRemove(_orderGuid, out _);
         }
     }
 }

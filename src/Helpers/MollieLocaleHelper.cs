@@ -16,7 +16,7 @@ public static class MollieLocaleHelper
         "ar_AE", "ar_EG", "ar_SA", "bg_BG", "cs_CZ", "da_DK", "de_AT", "de_CH", "de_DE",
         "el_GR", "en_AU", "en_GB", "en_NZ", "en_US", "es_ES", "es_CO", "es_MX", "et_EE",
         "fi_FI", "fr_BE", "fr_FR", "hr_HR", "hu_HU", "is_IS", "it_IT", "ja_JP", "kn_IN",
-        "lt_LT"
+        "lt_LT", "nb_NO", "nl_BE", "nl_NL", "pl_PL", "sv_SE"
     ];
 
     /// <summary>

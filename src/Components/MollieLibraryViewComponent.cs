@@ -97,7 +97,7 @@ public class MollieLibraryViewComponent : NopViewComponent
             await DebugAsync("MollieLibraryViewComponent, Invoke pageName=\"" + pageName + ", MollieDefaults.ComponentsScriptUrl=" + MollieDefaults.ComponentsScriptUrl );
         }
 
-        return View($"{PluginLog.Folder}/Components/MollieLibrary.cshtml");
+        return View(await ResolveViewPathHelper.GetViewPathAsync("Components/MollieLibrary"));
     }
     #endregion
 }

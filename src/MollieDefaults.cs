@@ -213,6 +213,7 @@ public static partial class MollieDefaults
     public static string AddSelectPaymentMethodLocaleKey => "Plugins.Payments.Mollie.Messages.SelectPaymentMethod";
     public static string NoCartItemsLocaleKey => "Plugins.Payments.Mollie.Messages.NoCartItems";
     public static string CartTotalCalculationFailedLocaleKey => "Plugins.Payments.Mollie.Messages.CartTotalCalculationFailed";
+    public static string CartChangedLocaleKey => "Plugins.Payments.Mollie.Messages.CartChanged";
     public static string CustomerNotFoundLocaleKey => "Plugins.Payments.Mollie.Messages.CustomerNotFound";
     public static string OrderCreatedLocaleKey => "Plugins.Payments.Mollie.Messages.OrderCreated";
     public static string OrderCreationErrorLocaleKey => "Plugins.Payments.Mollie.Messages.OrderCreationError";

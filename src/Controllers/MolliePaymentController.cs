@@ -576,6 +576,11 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
 
                 try
                 {
+                    // The cart may have changed since the payment started: no order for another amount than the one paid.
+                    var (cartAmount, cartCurrency) = await _molliePaymentManager.GetCurrencyAmountAsync(orderTotal.Value, payment.Amount?.Currency, (await _molliePaymentManager.LoadSettingsAsync(store.Id)).SupportMultiCurrency);
+                    if (MollieAmount.Create(cartAmount, cartCurrency.CurrencyCode).ToString() != payment.Amount?.ToString())
+                        throw new NopException(await _localizationService.GetResourceAsync(MollieDefaults.CartChangedLocaleKey));
+
                     await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
                     var processPaymentRequest = new ProcessPaymentRequest

@@ -117,6 +117,21 @@ public class CheckoutTests
     }
 
     [Fact]
+    public async Task A_cart_changed_after_the_payment_started_places_no_order_for_another_amount()
+    {
+        await using var shop = await Shop.StartAsync(settings: Steps.Direct);
+        await shop.Browser.GetAsync("/Plugins/MolliePayment/Start?method=ideal&issuer=ideal_ABNANL2A");
+        var paymentId = shop.Browser.PaymentId;
+        await shop.Browser.PostAsync($"{shop.Url}/addtocart", new Dictionary<string, string> { ["productId"] = "2", ["quantity"] = "3" });
+
+        var page = await shop.Browser.PostAsync($"{Shop.Mollie}/checkout/{paymentId}", Steps.PayForm("pay"));
+
+        Assert.Contains("The shopping cart changed after the payment was started", page);
+        Assert.Equal("paid", (await Steps.PaymentAsync(paymentId))["status"].ToString());
+        Assert.Null(await shop.LastOrderAsync());
+    }
+
+    [Fact]
     public async Task Confirming_an_after_payment_checkout_without_a_payment_places_no_order()
     {
         await using var shop = await Shop.StartAsync(settings: Steps.Direct);

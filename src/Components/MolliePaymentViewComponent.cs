@@ -172,8 +172,8 @@ public class MolliePaymentViewComponent : NopViewComponent
         }
         if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
-            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.MolliePayment.PaymentInfo.MinOrderTotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+            var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
+            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Plugins.Payments.MolliePayment.PaymentInfo.MinOrderTotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
         }
 
         var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
@@ -197,22 +197,22 @@ public class MolliePaymentViewComponent : NopViewComponent
             model.ClientLogUrl = Url.RouteUrl(MollieDefaults.ClientLogRoute, null, _webHelper.GetCurrentRequestProtocol());
         }
 
-        string custom;
+        string controllerName;
         try
         {
-            custom = (string?)RouteData.Values["controller"] ?? "";
+            controllerName = (string?)RouteData.Values["controller"] ?? "";
         }
         catch
         {
-            custom = "";
+            controllerName = "";
         }
-        if (!custom.Equals("checkout", StringComparison.InvariantCultureIgnoreCase))
+        if (!controllerName.Equals("checkout", StringComparison.InvariantCultureIgnoreCase))
         {
             model.ExternalCheckoutPlugin = true;
         }
 
         if (_showDebugInfo)
-            await ZENDATRALoggerAsync($"InvokeAsync: controller={custom}, PaymentFlow={settings.PaymentFlow}, CreateOrderMode={settings.CreateOrderMode} CreateOrderMode.AfterPayment={model.StartPaymentUrl}, orderTotal={orderTotal}, methods={model.Methods.Count}");
+            await ZENDATRALoggerAsync($"InvokeAsync: controller={controllerName}, PaymentFlow={settings.PaymentFlow}, CreateOrderMode={settings.CreateOrderMode} CreateOrderMode.AfterPayment={model.StartPaymentUrl}, orderTotal={orderTotal}, methods={model.Methods.Count}");
 
         return View(viewPath, model);
     }

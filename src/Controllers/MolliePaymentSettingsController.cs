@@ -83,9 +83,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
             }
         }
 
-        private string GetViewPath( string message)
+        private string GetViewPath( string viewName)
         {
-            return $@"{PluginLog.Folder}/{message}.cshtml";
+            return $@"{PluginLog.Folder}/{viewName}.cshtml";
         }
 
         private async Task NotifyLicenseMessageAsync()
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
 
         #region Helpers
 
-        private async Task LoadTransactModeForDropdownAsync(ConfigurationModel model, MolliePaymentSettings settings)
+        private async Task LoadAvailableMethodsAsync(ConfigurationModel model, MolliePaymentSettings settings)
         {
             model.MethodListLoaded = false;
 
@@ -221,7 +221,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
                 locale.RedirectionTip = await _localizationService.GetLocalizedSettingAsync(molliePaymentSettings, x => x.RedirectionTip, languageId, 0, false, false);
             });
 
-            await LoadTransactModeForDropdownAsync(model, molliePaymentSettings);
+            await LoadAvailableMethodsAsync(model, molliePaymentSettings);
 
             if (!string.IsNullOrWhiteSpace(model.ApiKey))
                 model.ApiMode = await _localizationService.GetResourceAsync(_molliePaymentManager.IsTestMode(molliePaymentSettings) ? "Plugins.MelveVo.MolliePayment.Configuration.ApiMode.Sandbox" : "Plugins.MelveVo.MolliePayment.Configuration.ApiMode.Live");

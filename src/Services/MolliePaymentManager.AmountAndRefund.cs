@@ -36,28 +36,28 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 return;
             }
 
-            var mollieResponseStr = new StringBuilder();
-            mollieResponseStr.AppendLine("Amount check (order vs. mollie)");
-            mollieResponseStr.AppendLine($"    order amount={order.OrderTotal} {order.CustomerCurrencyCode}; currencyRate={order.CurrencyRate}; currencyEnabled={settings.SupportMultiCurrency}");
+            var amountCheck = new StringBuilder();
+            amountCheck.AppendLine("Amount check (order vs. mollie)");
+            amountCheck.AppendLine($"    order amount={order.OrderTotal} {order.CustomerCurrencyCode}; currencyRate={order.CurrencyRate}; currencyEnabled={settings.SupportMultiCurrency}");
 
             (decimal currencyAmount, Currency currency) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
 
             var paymentAmount = payment.Amount.ToDecimal();
-            mollieResponseStr.AppendLine($"    calculated amount={currencyAmount} {currency.CurrencyCode}; mollie returned order amount={payment.Amount}");
+            amountCheck.AppendLine($"    calculated amount={currencyAmount} {currency.CurrencyCode}; mollie returned order amount={payment.Amount}");
 
-            var equal = string.Equals(currency.CurrencyCode, payment.Amount.Currency, StringComparison.OrdinalIgnoreCase);
+            var sameCurrency = string.Equals(currency.CurrencyCode, payment.Amount.Currency, StringComparison.OrdinalIgnoreCase);
             var discrepancy = Math.Abs(paymentAmount - currencyAmount);
 
-            if (equal && (discrepancy < 0.005M))
+            if (sameCurrency && (discrepancy < 0.005M))
             {
                 if (_showDebugInfo)
                 {
-                    await LogDebugAsync(mollieResponseStr.ToString());
+                    await LogDebugAsync(amountCheck.ToString());
                 }
                 return;
             }
 
-            if (equal && (discrepancy < 0.01M))
+            if (sameCurrency && (discrepancy < 0.01M))
             {
                 var discrepancyMsg = $"Difference between mollie amount {paymentAmount} and calculated Amount {currencyAmount}, order {order.Id}, is less than 0.01.";
                 await SaveOrderNoteAsync(order, discrepancyMsg, true);
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             if (_showDebugInfo)
             {
-                await LogDebugAsync(mollieResponseStr.ToString());
+                await LogDebugAsync(amountCheck.ToString());
             }
 
             var errorStr = new StringBuilder();

@@ -181,16 +181,16 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var settings = await LoadSettingsAsync(order.StoreId);
                 var apiKey = GetApiKey(settings);
                 var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-                var mandateId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeService.GetStoreByIdAsync(order.StoreId), settings);
+                var mollieCustomerId = await GetOrCreateMollieCustomerIdAsync(customer, await _storeService.GetStoreByIdAsync(order.StoreId), settings);
 
-                var subscriptionId = !string.IsNullOrWhiteSpace(order.SubscriptionTransactionId)
+                var mandateId = !string.IsNullOrWhiteSpace(order.SubscriptionTransactionId)
                     ? order.SubscriptionTransactionId
                     : null;
 
-                if (!string.IsNullOrWhiteSpace(mandateId) && subscriptionId != null)
+                if (!string.IsNullOrWhiteSpace(mollieCustomerId) && mandateId != null)
                 {
-                    await _apiClient.RevokeMandateAsync(mandateId, subscriptionId, apiKey);
-                    await SaveOrderNoteAsync(order, "Cancelled subscription " + subscriptionId + " (and unlinked mandate).", false, false);
+                    await _apiClient.RevokeMandateAsync(mollieCustomerId, mandateId, apiKey);
+                    await SaveOrderNoteAsync(order, "Cancelled subscription " + mandateId + " (and unlinked mandate).", false, false);
                 }
                 else
                 {

@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             var lines = new List<MollieLine>();
             var currencyCode = currency.CurrencyCode;
             var language = await _workContext.GetWorkingLanguageAsync();
-            var adjustment = 0.0M;
+            var productsTotal = 0.0M;
             //an amount in the primary store currency, converted into the payment currency and rounded to its decimals
             async Task<decimal> Round(decimal price) => await _priceCalculationService.RoundPriceAsync(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, currency), currency);
 
@@ -46,18 +46,18 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var localizedName = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
                 lines.Add(CreateLine(product.IsDownload ? "digital" : "physical", localizedName, item.Quantity, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode, product.Sku));
 
-                adjustment += priceIncludingTax;
+                productsTotal += priceIncludingTax;
             }
 
             #endregion
 
             var cartDiscounts = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
 
-            var remainingProductDiscount = cartDiscounts.subTotalWithoutDiscountInclTax - adjustment;
+            var remainingProductDiscount = cartDiscounts.subTotalWithoutDiscountInclTax - productsTotal;
             if (remainingProductDiscount > 0.005M)
             {
-                var remainingAmountIncludingTax = Math.Max(0.0M, cartDiscounts.subTotalWithoutDiscountExclTax - (cartDiscounts.subTotalWithoutDiscountInclTax - remainingProductDiscount));
-                lines.Add(CreateLine("surcharge", "Remaining product discount", 1, await Round(remainingProductDiscount), await Round(Math.Min(remainingAmountIncludingTax, remainingProductDiscount)), currencyCode));
+                var remainingAmountExcludingTax = Math.Max(0.0M, cartDiscounts.subTotalWithoutDiscountExclTax - (cartDiscounts.subTotalWithoutDiscountInclTax - remainingProductDiscount));
+                lines.Add(CreateLine("surcharge", "Remaining product discount", 1, await Round(remainingProductDiscount), await Round(Math.Min(remainingAmountExcludingTax, remainingProductDiscount)), currencyCode));
             }
 
             #region Subtotal discount

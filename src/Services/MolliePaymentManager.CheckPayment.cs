@@ -108,7 +108,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
         switch (newStatus)
         {
             case "paid":
-                await CompleteCompletePaidOrder(payment, order, settings);
+                await CompletePaidOrderAsync(payment, order, settings);
                 break;
             case "authorized":
                 await CompleteAuthorizedOrderAsync(payment, order, settings);

@@ -88,7 +88,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
     /// <summary>
     /// Completes an order as paid from the payment resource.
     /// </summary>
-    public virtual async Task CompleteCompletePaidOrder(
+    public virtual async Task CompletePaidOrderAsync(
         Domain.Api.MolliePayment payment,
         Order order,
         MolliePaymentSettings settings)

@@ -25,59 +25,59 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 {
     private async Task<(decimal adjustedAmount, Currency payCurrency)> CalcAsync(decimal amount, Order order, bool supportMultiCurrency)
     {
-        var transCurrency = new StringBuilder();
-        transCurrency.AppendLine($"Order amount: {amount}, customer currency: {order.CustomerCurrencyCode}, currency rate: {order.CurrencyRate}, support multi-currency: {supportMultiCurrency}");
+        var currencyLog = new StringBuilder();
+        currencyLog.AppendLine($"Order amount: {amount}, customer currency: {order.CustomerCurrencyCode}, currency rate: {order.CurrencyRate}, support multi-currency: {supportMultiCurrency}");
         var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-        transCurrency.AppendLine($"Primary currency: {currency.CurrencyCode}");
+        currencyLog.AppendLine($"Primary currency: {currency.CurrencyCode}");
         if (supportMultiCurrency)
         {
             var payCurrency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
             if (payCurrency != null)
             {
                 currency = payCurrency;
-                transCurrency.AppendLine($"Payment currency: {currency.CurrencyCode}");
+                currencyLog.AppendLine($"Payment currency: {currency.CurrencyCode}");
                 amount = amount * order.CurrencyRate;
-                transCurrency.AppendLine($"Order currency total (2): {amount}");
+                currencyLog.AppendLine($"Order currency total (2): {amount}");
             }
         }
         if (_shoppingCartSettings.RoundPricesDuringCalculation)
         {
             amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
-            transCurrency.AppendLine($"Order currency total (3): {amount}");
+            currencyLog.AppendLine($"Order currency total (3): {amount}");
         }
 
         if (_showDebugInfo)
-            await LogMessageAsync(transCurrency.ToString());
+            await LogMessageAsync(currencyLog.ToString());
 
         return (amount, currency);
     }
 
     private async Task<(decimal adjustedPrice, Currency payCurrency)> CalcAsync(decimal amount, string currencyCode, bool supportMultiCurrency)
     {
-        var transCurrency = new StringBuilder();
-        transCurrency.AppendLine($"Amount -> {amount}, currency code -> {currencyCode}, support multi-currency -> {supportMultiCurrency}");
+        var currencyLog = new StringBuilder();
+        currencyLog.AppendLine($"Amount -> {amount}, currency code -> {currencyCode}, support multi-currency -> {supportMultiCurrency}");
         var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-        transCurrency.AppendLine($"Primary store currency -> {currency.CurrencyCode}");
+        currencyLog.AppendLine($"Primary store currency -> {currency.CurrencyCode}");
         if (supportMultiCurrency && !string.IsNullOrWhiteSpace(currencyCode))
         {
             var payCurrency = await _currencyService.GetCurrencyByCodeAsync(currencyCode);
             if (payCurrency != null)
             {
                 currency = payCurrency;
-                transCurrency.AppendLine($"Payment currency -> {currency.CurrencyCode}");
+                currencyLog.AppendLine($"Payment currency -> {currency.CurrencyCode}");
             }
         }
 
         amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
-        transCurrency.AppendLine($"Order currency total (1) -> {amount}");
+        currencyLog.AppendLine($"Order currency total (1) -> {amount}");
         if (_shoppingCartSettings.RoundPricesDuringCalculation)
         {
             amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
-            transCurrency.AppendLine($"Order currency total (2) -> {amount}");
+            currencyLog.AppendLine($"Order currency total (2) -> {amount}");
         }
 
         if (_showDebugInfo)
-            await LogMessageAsync(transCurrency.ToString());
+            await LogMessageAsync(currencyLog.ToString());
 
         return (amount, currency);
     }

@@ -44,9 +44,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             {
                 try
                 {
-                    var mollieGetApi = await _apiClient.GetCustomerAsync(customerMollieId, apiKey);
-                    if (mollieGetApi is not null && !string.IsNullOrWhiteSpace(mollieGetApi.Id))
-                        return mollieGetApi.Id;
+                    var mollieCustomer = await _apiClient.GetCustomerAsync(customerMollieId, apiKey);
+                    if (mollieCustomer is not null && !string.IsNullOrWhiteSpace(mollieCustomer.Id))
+                        return mollieCustomer.Id;
                 }
                 catch (MollieException ex) when (ex.IsNotFound)
                 {

@@ -38,8 +38,8 @@ public partial class MolliePaymentManager : IMolliePaymentManager
                 : $"Unknown ({item.ProductId}";
 
             lines.Add(CreateLine(product is { IsDownload: true } ? MollieLineType.DigitalProduct : MollieLineType.PhysicalProduct, productName, item.Quantity,
-                PriceToInt(item.PriceInclTax, ref rate),
-                PriceToInt(item.PriceExclTax, ref rate),
+                ConvertPrice(item.PriceInclTax, rate),
+                ConvertPrice(item.PriceExclTax, rate),
                 currencyCode, product?.Sku));
 
             productsTotal += item.PriceInclTax;
@@ -49,34 +49,34 @@ public partial class MolliePaymentManager : IMolliePaymentManager
         if (subTotalIncl > 0.005m)
         {
             var totalVat = lines.Sum(l => (l.TotalAmount.ToDecimal() - l.VatAmount.ToDecimal()));
-            var subTotalVat = Math.Max(0.0m, PriceToInt(order.OrderSubtotalExclTax, ref rate) - totalVat);
-            lines.Add(CreateLine(MollieLineType.Fee, "Unlisted costs", 1, PriceToInt(subTotalIncl, ref rate), subTotalVat, currencyCode));
+            var subTotalVat = Math.Max(0.0m, ConvertPrice(order.OrderSubtotalExclTax, rate) - totalVat);
+            lines.Add(CreateLine(MollieLineType.Fee, "Unlisted costs", 1, ConvertPrice(subTotalIncl, rate), subTotalVat, currencyCode));
         }
 
         if (order.OrderSubTotalDiscountInclTax > 0)
-            lines.Add(CreateLine(MollieLineType.Discount, "Discount", 1, -PriceToInt(order.OrderSubTotalDiscountInclTax, ref rate), -PriceToInt(order.OrderSubTotalDiscountExclTax, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Discount, "Discount", 1, -ConvertPrice(order.OrderSubTotalDiscountInclTax, rate), -ConvertPrice(order.OrderSubTotalDiscountExclTax, rate), currencyCode));
 
         if (order.OrderShippingInclTax > 0)
             lines.Add(CreateLine(MollieLineType.ShippingFee, string.IsNullOrWhiteSpace(order.ShippingMethod) ? "Shipping" : order.ShippingMethod, 1,
-            PriceToInt(order.OrderShippingInclTax, ref rate),
-            PriceToInt(order.OrderShippingExclTax, ref rate),
+            ConvertPrice(order.OrderShippingInclTax, rate),
+            ConvertPrice(order.OrderShippingExclTax, rate),
             currencyCode));
 
         if (order.PaymentMethodAdditionalFeeInclTax > 0)
-            lines.Add(CreateLine(MollieLineType.Fee, "Payment method costs", 1, PriceToInt(order.PaymentMethodAdditionalFeeInclTax, ref rate), PriceToInt(order.PaymentMethodAdditionalFeeExclTax, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Fee, "Payment method costs", 1, ConvertPrice(order.PaymentMethodAdditionalFeeInclTax, rate), ConvertPrice(order.PaymentMethodAdditionalFeeExclTax, rate), currencyCode));
 
         if (order.OrderDiscount > 0)
-            lines.Add(CreateLine(MollieLineType.Discount, "Order discount", 1, -PriceToInt(order.OrderDiscount, ref rate), -PriceToInt(order.OrderDiscount, ref rate), currencyCode));
+            lines.Add(CreateLine(MollieLineType.Discount, "Order discount", 1, -ConvertPrice(order.OrderDiscount, rate), -ConvertPrice(order.OrderDiscount, rate), currencyCode));
 
         foreach (var gc in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
             if(gc.UsedValue > 0)
-                lines.Add(CreateLine(MollieLineType.GiftCard, "Gift card", 1, -PriceToInt(gc.UsedValue, ref rate), -PriceToInt(gc.UsedValue, ref rate), currencyCode));
+                lines.Add(CreateLine(MollieLineType.GiftCard, "Gift card", 1, -ConvertPrice(gc.UsedValue, rate), -ConvertPrice(gc.UsedValue, rate), currencyCode));
 
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
             var rp = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (rp is { UsedAmount: > 0 })
-                lines.Add(CreateLine(MollieLineType.StoreCredit, "Reward Points", 1, -PriceToInt(rp.UsedAmount, ref rate), -PriceToInt(rp.UsedAmount, ref rate), currencyCode));
+                lines.Add(CreateLine(MollieLineType.StoreCredit, "Reward Points", 1, -ConvertPrice(rp.UsedAmount, rate), -ConvertPrice(rp.UsedAmount, rate), currencyCode));
         }
 
         AppendBalanceLine(lines, amount, currencyCode);

@@ -240,12 +240,12 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// <summary>
         /// Get Nop order from order GUID in string format.
         /// </summary>
-        public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidstr)
+        public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidStr)
         {
-            if (string.IsNullOrWhiteSpace(orderGuidstr))
+            if (string.IsNullOrWhiteSpace(orderGuidStr))
                 return null;
 
-            if (!Guid.TryParse(orderGuidstr, out var orderGuid))
+            if (!Guid.TryParse(orderGuidStr, out var orderGuid))
                 return null;
 
             // Lookup the order via the OrderService using order guid.

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 try
                 {
                     var payment = await _apiClient.GetPaymentAsync(transactionId, apiKey);
-                    string s = (payment?.Status ?? string.Empty).ToLowerInvariant();
+                    string status = (payment?.Status ?? string.Empty).ToLowerInvariant();
 
                     if (payment?.IsCancelable == true)
                     {
@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                             order,
                             $"Mollie payment void requested for {transactionId}. Status: {payment?.Status}.");
                     }
-                    else if (s == MolliePaymentStatus.Authorized)
+                    else if (status == MolliePaymentStatus.Authorized)
                     {
                         await _apiClient.ReleaseAuthorizationAsync(transactionId, apiKey);
 
@@ -49,15 +49,15 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                             order,
                             $"Mollie payment authorization release requested for {transactionId}.");
                     }
-                    else if (MolliePaymentStatus.IsFailure(s))
+                    else if (MolliePaymentStatus.IsFailure(status))
                     {
                         await SaveOrderNoteAsync(
                             order,
-                            $"Mollie payment void ignored. Transaction {transactionId} status: {s}.");
+                            $"Mollie payment void ignored. Transaction {transactionId} status: {status}.");
                     }
                     else
                     {
-                        result.AddError($"Mollie payment could not be cancelled or released for Transaction ID: {transactionId} (status: {s}).");
+                        result.AddError($"Mollie payment could not be cancelled or released for Transaction ID: {transactionId} (status: {status}).");
                         return result;
                     }
 

@@ -175,7 +175,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             return !string.IsNullOrWhiteSpace(id) && id.StartsWith("mdt_", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static decimal PriceToInt(decimal price, ref decimal rate)
+        private static decimal ConvertPrice(decimal price, decimal rate)
         {
             return price * rate;
         }
@@ -471,8 +471,8 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (string.IsNullOrWhiteSpace(apiKey))
                 return new List<MollieMethod>();
 
-            string cacheKey = await GetDefaultRedirectLocaleAsync(0);
-            IList<MollieMethod> methods = await _apiClient.GetAllMethodsAsync(cacheKey, apiKey);
+            string locale = await GetDefaultRedirectLocaleAsync(0);
+            IList<MollieMethod> methods = await _apiClient.GetAllMethodsAsync(locale, apiKey);
 
             return methods ?? new List<MollieMethod>();
         }
@@ -568,17 +568,17 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             totalAmountExclTax = Math.Round(totalAmountExclTax, decimals, MidpointRounding.AwayFromZero);
 
             decimal roundedUnitPrice = Math.Round(totalAmount / quantity, decimals, MidpointRounding.AwayFromZero);
-            decimal unroundedSum = roundedUnitPrice * quantity;
+            decimal roundedSum = roundedUnitPrice * quantity;
 
             // A surplus of the rounded unit prices over the total becomes a discount.
             decimal? discountAmount = null;
-            if (unroundedSum > totalAmount && totalAmount >= decimal.Zero)
+            if (roundedSum > totalAmount && totalAmount >= decimal.Zero)
             {
-                discountAmount = unroundedSum - totalAmount;
+                discountAmount = roundedSum - totalAmount;
             }
-            else if (unroundedSum != totalAmount)
+            else if (roundedSum != totalAmount)
             {
-                totalAmount = unroundedSum;
+                totalAmount = roundedSum;
             }
 
             decimal vatRate = 0;

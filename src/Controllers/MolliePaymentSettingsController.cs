@@ -4,23 +4,23 @@ using System.IO;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using global::Microsoft.AspNetCore.Http;
-using global::Microsoft.AspNetCore.Mvc;
-using global::Nop.Core;
-using global::Nop.Core.Caching;
-using global::Nop.Core.Domain.Customers;
-using global::Nop.Services;
-using global::Nop.Services.Configuration;
-using global::Nop.Services.Localization;
-using global::Nop.Services.Logging;
-using global::Nop.Services.Messages;
-using global::Nop.Services.Security;
-using global::Nop.Services.Stores;
-using global::Nop.Web.Areas.Admin.Controllers;
-using global::Nop.Web.Areas.Admin.Models.Orders;
-using global::Nop.Web.Framework;
-using global::Nop.Web.Framework.Controllers;
-using global::Nop.Web.Framework.Mvc.Filters;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Customers;
+using Nop.Services;
+using Nop.Services.Configuration;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Areas.Admin.Models.Orders;
+using Nop.Web.Framework;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
 using MelveVo.Plugin.Payments.MolliePayment.Components;
 using MelveVo.Plugin.Payments.MolliePayment.Domain;
 using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
@@ -31,31 +31,31 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Controllers
 {
     public class MolliePaymentSettingsController : BaseAdminController
     {
-        private readonly MelveVo.Plugin.Payments.MolliePayment.Services.IMolliePaymentManager _molliePaymentManager;
-        private readonly global::Nop.Services.Configuration.ISettingService _settingService;
-        private readonly global::Nop.Core.Caching.IStaticCacheManager _staticCacheManager;
-        private readonly global::Nop.Services.Localization.ILanguageService _languageService;
-        private readonly global::Nop.Services.Localization.ILocalizationService _localizationService;
-        private readonly global::Nop.Services.Messages.INotificationService _notificationService;
-        private readonly global::Nop.Services.Stores.IStoreService _storeService;
-        private readonly global::Nop.Core.IStoreContext _storeContext;
-        private readonly global::Nop.Core.IWebHelper _webHelper;
-        private readonly global::Nop.Services.Logging.ILogger _logger;
+        private readonly IMolliePaymentManager _molliePaymentManager;
+        private readonly ISettingService _settingService;
+        private readonly IStaticCacheManager _staticCacheManager;
+        private readonly ILanguageService _languageService;
+        private readonly ILocalizationService _localizationService;
+        private readonly INotificationService _notificationService;
+        private readonly IStoreService _storeService;
+        private readonly IStoreContext _storeContext;
+        private readonly IWebHelper _webHelper;
+        private readonly ILogger _logger;
         private bool _showDebugInfo;
         private readonly TestDataPlugin _testDataPlugin;
         private readonly FNSLogger _fnslogger;
 
         public MolliePaymentSettingsController(
-            MelveVo.Plugin.Payments.MolliePayment.Services.IMolliePaymentManager molliePaymentManager,
-            global::Nop.Services.Configuration.ISettingService settingService,
-            global::Nop.Core.Caching.IStaticCacheManager staticCacheManager,
-            global::Nop.Services.Localization.ILanguageService languageService,
-            global::Nop.Services.Localization.ILocalizationService localizationService,
-            global::Nop.Services.Messages.INotificationService notificationService,
-            global::Nop.Services.Stores.IStoreService storeService,
-            global::Nop.Core.IStoreContext storeContext,
-            global::Nop.Core.IWebHelper webHelper,
-            global::Nop.Services.Logging.ILogger logger,
+            IMolliePaymentManager molliePaymentManager,
+            ISettingService settingService,
+            IStaticCacheManager staticCacheManager,
+            ILanguageService languageService,
+            ILocalizationService localizationService,
+            INotificationService notificationService,
+            IStoreService storeService,
+            IStoreContext storeContext,
+            IWebHelper webHelper,
+            ILogger logger,
             MolliePaymentSettings molliePaymentSettings,
             TestDataPlugin testDataPlugin,
             FNSLogger fnsLogger)

@@ -39,10 +39,9 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             {
                 var product = await _productService.GetProductByIdAsync(item.ProductId);
                 if (product is null) continue;
-                var subtotal = await _shoppingCartService.GetSubTotalAsync(item, true);
-                decimal shoppingCartUnitPriceWithDiscountBase = subtotal.subTotal;
-                var priceIncludingTax = (await _taxService.GetProductPriceAsync(product, shoppingCartUnitPriceWithDiscountBase, true, customer)).price;
-                var priceExcludingTax = (await _taxService.GetProductPriceAsync(product, shoppingCartUnitPriceWithDiscountBase, false, customer)).price;
+                var subTotalWithDiscountBase = (await _shoppingCartService.GetSubTotalAsync(item, true)).subTotal;
+                var priceIncludingTax = (await _taxService.GetProductPriceAsync(product, subTotalWithDiscountBase, true, customer)).price;
+                var priceExcludingTax = (await _taxService.GetProductPriceAsync(product, subTotalWithDiscountBase, false, customer)).price;
                 var localizedName = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
                 lines.Add(CreateLine(product.IsDownload ? "digital" : "physical", localizedName, item.Quantity, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode, product.Sku));
 

@@ -24,14 +24,14 @@ public partial class MolliePaymentManager : IMolliePaymentManager
     /// <param name="payment">Mollie payment details.</param>
     /// <param name="order">Local order instance.</param>
     public virtual async Task CheckPaymentAsync(
-        MelveVo.Plugin.Payments.MolliePayment.Domain.Api.MolliePayment payment,
-        Nop.Core.Domain.Orders.Order order)
+        Domain.Api.MolliePayment payment,
+        Order order)
     {
         if (payment is null || order is null)
             return;
 
         //Avoid concurrent payment: 都是同一 order 的更新
-        using var _ = await MelveVo.Plugin.Payments.MolliePayment.Helpers.MollieOrderLock.LockAsync(order.OrderGuid, 30000);
+        using var _ = await Helpers.MollieOrderLock.LockAsync(order.OrderGuid, 30000);
 
         //重新拉一次 DB 最新版
         order = await _orderService.GetOrderByIdAsync(order.Id);

@@ -1,6 +1,5 @@
 using System.Text;
 using MelveVo.Plugin.Payments.MolliePayment.Helpers;
-using LocaleHelperMap = MelveVo.Plugin.Payments.MolliePayment.Helpers.MollieLocaleHelper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.Configuration;
@@ -86,7 +85,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
     {
         var workingLanguage = languageId <= 0 ? null : await _languageService.GetLanguageByIdAsync(languageId);
         workingLanguage ??= await _workContext.GetWorkingLanguageAsync();
-        return LocaleHelperMap.Map(workingLanguage?.LanguageCulture);
+        return MollieLocaleHelper.Map(workingLanguage?.LanguageCulture);
     }
 
     private async Task LogMessageAsync(string message)

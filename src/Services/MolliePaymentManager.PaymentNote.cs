@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         /// <param name="order">Order</param>
         /// <param name="payment">Payment</param>
         /// <returns><see cref="Task"/> containing the result of the asynchronous operation</returns>
-        public async Task ProcessPaymentOrderStatusAsync(Order order, MelveVo.Plugin.Payments.MolliePayment.Domain.Api.MolliePayment payment)
+        public async Task ProcessPaymentOrderStatusAsync(Order order, Domain.Api.MolliePayment payment)
         {
             var note = new StringBuilder();
             note.AppendLine("MelveVo plugin:");

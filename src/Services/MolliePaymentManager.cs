@@ -640,14 +640,14 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
         {
             string isoCode = currency.CurrencyCode;
 
-            System.Collections.Generic.List<OrderItem> productRows = (await _orderService.GetOrderItemsAsync(order.Id))
+            List<OrderItem> productRows = (await _orderService.GetOrderItemsAsync(order.Id))
                 .ToList();
 
             if (!productRows.Any())
                 return null;
 
             decimal rate = GetCurrencyRate(order, currency, supportMultiCurrency);
-            System.Collections.Generic.List<MollieLine> lines = new();
+            List<MollieLine> lines = new();
 
             foreach (OrderItem orderItem in productRows)
             {

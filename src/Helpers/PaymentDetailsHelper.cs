@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using MelveVo.Plugin.Payments.MolliePayment.Domain.Api;
+using MelveVo.Plugin.Payments.MolliePayment.Services;
 using Newtonsoft.Json.Linq;
 
 namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
@@ -263,7 +264,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
 
         private static bool UsesCard(PaymentData data)
         {
-            return IsMethod(data.Method, "creditcard")
+            return IsMethod(data.Method, MollieMethodId.CreditCard)
                 || (string.IsNullOrWhiteSpace(data.Method)
                     && (!string.IsNullOrWhiteSpace(data.CardLabel) || !string.IsNullOrWhiteSpace(data.CardNumber)));
         }
@@ -275,7 +276,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                 return Translate(WalletNames, data.Wallet);
             }
 
-            if (IsMethod(data.Method, "applepay") || IsMethod(data.Method, "paypal"))
+            if (IsMethod(data.Method, MollieMethodId.ApplePay) || IsMethod(data.Method, MollieMethodId.PayPal))
             {
                 return Translate(WalletNames, data.Method);
             }
@@ -367,7 +368,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                     return null;
                 }
 
-                if (IsMethod(data.Method, "creditcard"))
+                if (IsMethod(data.Method, MollieMethodId.CreditCard))
                 {
                     var last4 = GetLastDigits(data.CardNumber);
                     if (!string.IsNullOrEmpty(last4))
@@ -375,7 +376,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                         result = result + " ···· " + last4;
                     }
                 }
-                else if (IsMethod(data.Method, "voucher"))
+                else if (IsMethod(data.Method, MollieMethodId.Voucher))
                 {
                     var issuer = NormalizeIssuer(data.VoucherIssuer);
                     if (!string.IsNullOrEmpty(issuer))
@@ -383,7 +384,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                         result = result + " " + issuer;
                     }
                 }
-                else if (IsMethod(data.Method, "giftcard"))
+                else if (IsMethod(data.Method, MollieMethodId.GiftCard))
                 {
                     var issuer = NormalizeIssuer(data.GiftCardIssuer);
                     if (!string.IsNullOrEmpty(issuer))
@@ -429,7 +430,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Helpers
                 lines.Add(account);
             }
 
-            if (IsMethod(data.Method, "paypal"))
+            if (IsMethod(data.Method, MollieMethodId.PayPal))
             {
                 var payerId = CollapseText(data.PayPalPayerId);
                 if (string.IsNullOrEmpty(payerId))

@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                     await LogDebugAsync(
                         $"CaptureAsync: order {order.Id} paymentId {paymentId} captureId {capture?.Id} - Status: {capture?.Status}");
                 }
-                if (capture == null || string.Equals(capture.Status, "failed", StringComparison.OrdinalIgnoreCase))
+                if (capture == null || string.Equals(capture.Status, MollieCaptureStatus.Failed, StringComparison.OrdinalIgnoreCase))
                 {
                     result.AddError("Unexpected capture status '" + capture?.Status + "'.");
                     return result;
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                         $"RefundAsync: order {order.Id} paymentId {paymentId} refundId {refund?.Id} - Status: {refund?.Status} amount {refund?.Amount}");
                 }
 
-                if (refund == null || string.Equals(refund.Status, "failed", StringComparison.OrdinalIgnoreCase) || string.Equals(refund.Status, "queued", StringComparison.OrdinalIgnoreCase))
+                if (refund == null || string.Equals(refund.Status, MollieRefundStatus.Failed, StringComparison.OrdinalIgnoreCase) || string.Equals(refund.Status, MollieRefundStatus.Queued, StringComparison.OrdinalIgnoreCase))
                 {
                     result.AddError("Unexpected refund status '" + refund?.Status + "'.");
                     return result;

@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 var priceIncludingTax = (await _taxService.GetProductPriceAsync(product, subTotalWithDiscountBase, true, customer)).price;
                 var priceExcludingTax = (await _taxService.GetProductPriceAsync(product, subTotalWithDiscountBase, false, customer)).price;
                 var localizedName = await _localizationService.GetLocalizedAsync(product, x => x.Name, language?.Id ?? 0);
-                lines.Add(CreateLine(product.IsDownload ? "digital" : "physical", localizedName, item.Quantity, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode, product.Sku));
+                lines.Add(CreateLine(product.IsDownload ? MollieLineType.DigitalProduct : MollieLineType.PhysicalProduct, localizedName, item.Quantity, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode, product.Sku));
 
                 productsTotal += priceIncludingTax;
             }
@@ -56,13 +56,13 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (remainingProductDiscount > 0.005M)
             {
                 var remainingAmountExcludingTax = Math.Max(0.0M, cartDiscounts.subTotalWithoutDiscountExclTax - (cartDiscounts.subTotalWithoutDiscountInclTax - remainingProductDiscount));
-                lines.Add(CreateLine("surcharge", "Remaining product discount", 1, await Round(remainingProductDiscount), await Round(Math.Min(remainingAmountExcludingTax, remainingProductDiscount)), currencyCode));
+                lines.Add(CreateLine(MollieLineType.Surcharge, "Remaining product discount", 1, await Round(remainingProductDiscount), await Round(Math.Min(remainingAmountExcludingTax, remainingProductDiscount)), currencyCode));
             }
 
             #region Subtotal discount
 
             if (cartDiscounts.discountAmountInclTax > 0.0M)
-                lines.Add(CreateLine("discount", "Subtotal discount", 1, -await Round(cartDiscounts.discountAmountInclTax), -await Round(cartDiscounts.discountAmountExclTax), currencyCode));
+                lines.Add(CreateLine(MollieLineType.Discount, "Subtotal discount", 1, -await Round(cartDiscounts.discountAmountInclTax), -await Round(cartDiscounts.discountAmountExclTax), currencyCode));
 
             #endregion
 
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             #region Shipping
 
             if (shippingTotalInclTax.HasValue && shippingTotalInclTax.Value > 0.0M)
-                lines.Add(CreateLine("shipping_fee", "Shipping cost", 1, await Round(shippingTotalInclTax.Value), await Round(shippingTotalExclTax.HasValue ? shippingTotalExclTax.Value : shippingTotalInclTax.Value), currencyCode));
+                lines.Add(CreateLine(MollieLineType.ShippingFee, "Shipping cost", 1, await Round(shippingTotalInclTax.Value), await Round(shippingTotalExclTax.HasValue ? shippingTotalExclTax.Value : shippingTotalInclTax.Value), currencyCode));
 
             #endregion
 
@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             {
                 var priceIncludingTax = (await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, true, customer)).price;
                 var priceExcludingTax = (await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer)).price;
-                lines.Add(CreateLine("surcharge", "Additional handling fee", 1, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode));
+                lines.Add(CreateLine(MollieLineType.Surcharge, "Additional handling fee", 1, await Round(priceIncludingTax), await Round(priceExcludingTax), currencyCode));
             }
 
             #endregion
@@ -92,18 +92,18 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             //order total discount
             if (cartTotal.discountAmount > 0.0M)
-                lines.Add(CreateLine("discount", "Order total discount", 1, -await Round(cartTotal.discountAmount), -await Round(cartTotal.discountAmount), currencyCode));
+                lines.Add(CreateLine(MollieLineType.Discount, "Order total discount", 1, -await Round(cartTotal.discountAmount), -await Round(cartTotal.discountAmount), currencyCode));
 
             //other payment methods
             var appliedGiftCards = cartTotal.appliedGiftCards ?? new List<AppliedGiftCard>();
             foreach (var appliedGiftCard in appliedGiftCards)
             {
                 if (appliedGiftCard.AmountCanBeUsed > 0.0M)
-                    lines.Add(CreateLine("gift_card", "Gift Card", 1, -await Round(appliedGiftCard.AmountCanBeUsed), -await Round(appliedGiftCard.AmountCanBeUsed), currencyCode));
+                    lines.Add(CreateLine(MollieLineType.GiftCard, "Gift Card", 1, -await Round(appliedGiftCard.AmountCanBeUsed), -await Round(appliedGiftCard.AmountCanBeUsed), currencyCode));
             }
 
             if (cartTotal.redeemedRewardPointsAmount > 0.0M)
-                lines.Add(CreateLine("store_credit", "Reward points", 1, -await Round(cartTotal.redeemedRewardPointsAmount), -await Round(cartTotal.redeemedRewardPointsAmount), currencyCode));
+                lines.Add(CreateLine(MollieLineType.StoreCredit, "Reward points", 1, -await Round(cartTotal.redeemedRewardPointsAmount), -await Round(cartTotal.redeemedRewardPointsAmount), currencyCode));
 
 
             AppendBalanceLine(lines, amount, currencyCode);

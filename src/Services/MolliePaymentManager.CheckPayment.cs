@@ -101,21 +101,21 @@ public partial class MolliePaymentManager : IMolliePaymentManager
             await SaveOrderPaymentMethodAsync(order, payment.Method);
         }
 
-        if (newStatus is "paid" or "authorized")
+        if (newStatus is MolliePaymentStatus.Paid or MolliePaymentStatus.Authorized)
             await AddPaymentDetailsAsync(order, payment);
 
         // 依 Mollie 狀態對應 nop order/payment 狀態
         switch (newStatus)
         {
-            case "paid":
+            case MolliePaymentStatus.Paid:
                 await CompletePaidOrderAsync(payment, order, settings);
                 break;
-            case "authorized":
+            case MolliePaymentStatus.Authorized:
                 await CompleteAuthorizedOrderAsync(payment, order, settings);
                 break;
-            case "canceled":
-            case "expired":
-            case "failed":
+            case MolliePaymentStatus.Canceled:
+            case MolliePaymentStatus.Expired:
+            case MolliePaymentStatus.Failed:
                 if (order.PaymentStatus == PaymentStatus.Authorized
                     && _orderProcessingService.CanVoidOffline(order))
                 {
@@ -123,8 +123,8 @@ public partial class MolliePaymentManager : IMolliePaymentManager
                     await SaveOrderNoteAsync(order, $"Mollie payment {payment.Id} = {newStatus} (void)", false, false);
                 }
                 break;
-            case "open":
-            case "pending":
+            case MolliePaymentStatus.Open:
+            case MolliePaymentStatus.Pending:
                 break;
         }
     }

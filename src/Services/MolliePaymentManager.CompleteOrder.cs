@@ -101,7 +101,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
             await CheckAmountAsync(payment, order, settings);
 
             if (!(!string.IsNullOrWhiteSpace(order.CaptureTransactionId)
-                && order.CaptureTransactionId.StartsWith("tr_", StringComparison.OrdinalIgnoreCase)))
+                && order.CaptureTransactionId.StartsWith(MollieDefaults.PaymentIdPrefix, StringComparison.OrdinalIgnoreCase)))
             {
                 order.CaptureTransactionId = payment.Id;
                 order.CaptureTransactionResult = payment.Status;

@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (payment.CaptureBefore.HasValue)
                 note.AppendLine($"CaptureBefore: {payment.CaptureBefore:yyyy-MM-dd HH:mm:ss} UTC");
 
-            if (!string.IsNullOrWhiteSpace(payment.SequenceType) && payment.SequenceType != "oneoff")
+            if (!string.IsNullOrWhiteSpace(payment.SequenceType) && payment.SequenceType != MollieSequenceType.OneOff)
                 note.AppendLine($"SequenceType: {payment.SequenceType}");
 
             if (!string.IsNullOrWhiteSpace(payment.CustomerId))

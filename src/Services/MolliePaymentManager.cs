@@ -267,7 +267,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (settings.TransactMode != TransactMode.Authorize)
                 return null;
 
-            return "manual";
+            return MollieCaptureMode.Manual;
         }
 
         private static string NormalizePhone(string value)
@@ -425,7 +425,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
                 return new List<MollieMethod>();
 
             MollieAmount mollieAmount = MollieAmount.Create(amount, currencyCode);
-            string sequenceType = recurring ? "first" : null;
+            string sequenceType = recurring ? MollieSequenceType.First : null;
 
             CacheKey cacheKey = PrepareCacheKey(MollieDefaults.MethodsCacheKey,
                 apiKey.GetHashCode(),
@@ -518,7 +518,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
             if (!string.IsNullOrWhiteSpace(selection.Issuer))
                 request.Issuer = selection.Issuer.Trim();
 
-            if (request.Method == "creditcard" && !string.IsNullOrWhiteSpace(selection.CardToken))
+            if (request.Method == MollieMethodId.CreditCard && !string.IsNullOrWhiteSpace(selection.CardToken))
                 request.CardToken = selection.CardToken.Trim();
         }
 
@@ -620,7 +620,7 @@ namespace MelveVo.Plugin.Payments.MolliePayment.Services
 
             lines.Add(new MollieLine
             {
-                Type = difference > decimal.Zero ? "surcharge" : "discount",
+                Type = difference > decimal.Zero ? MollieLineType.Surcharge : MollieLineType.Discount,
                 Description = "Rounding difference",
                 Quantity = 1,
                 UnitPrice = MollieAmount.Create(difference, currencyCode),

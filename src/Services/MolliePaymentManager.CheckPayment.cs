@@ -83,7 +83,7 @@ public partial class MolliePaymentManager : IMolliePaymentManager
 
         if (statusChanged)
         {
-            // ✅ 只要狀態有變，就記一則 order note（避免因為 PaymentStatus “看起來沒變”就漏記）
+            // 只要狀態有變，就記一則 order note（避免因為 PaymentStatus “看起來沒變”就漏記）
             var noteBuilder = new StringBuilder();
             noteBuilder.AppendLine($"Mollie payment {payment.Id}, status {newStatus}");
             if (!string.IsNullOrWhiteSpace(payment.Method))
